@@ -1,0 +1,8 @@
+using System;
+using System.Text.Json.Serialization.Metadata;
+
+namespace Elvavex.Serialization;
+
+public class PolymorphicSerializationAttribute : Attribute
+{
+}
