@@ -161,7 +161,7 @@ namespace Elvavex.Contents
                         // Generating the assembly is costly. The resulting type is cached in
                         // contexts, so it happens only once per repository for the life of the
                         // process.
-                        var assembly = generator.GenerateAssembly(repositoryName, s => null);
+                        var assembly = generator.GenerateAssembly(repositoryName, s => null, null);
                         context_Type = assembly.GetTypes().First(it => it.Name == "GeneratedContext");
                         contexts.Add(repositoryName, context_Type);
                     }
@@ -387,7 +387,7 @@ namespace Elvavex.Contents
             if (entity.IsDummy)
             {
                 //Sequence numarası verilmemesi durumunda otomatik artan bir numara verilir.
-                if (entity.Sequence == 0)
+                if (entity.Sequence.GetValueOrDefault() == 0)
                 {
                     // Only new entities with Sequence 0 get a number, which is max + 1 over the
                     // whole table. Two contexts saving at the same time can compute the same

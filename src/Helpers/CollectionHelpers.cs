@@ -67,6 +67,12 @@ public static class CollectionHelpers
     }
 
     /// <summary>
+    /// The value stored under the key, or nullValue when the key is missing.
+    /// </summary>
+    public static TValue GetValue<TKey, TValue>(this IDictionary<TKey, TValue> dict, TKey key, TValue nullValue = default)
+        => dict.TryGetValue(key, out var value) ? value : nullValue;
+
+    /// <summary>
     /// Allows you to retrieve strongly typed values from the dictionary
     /// </summary>
     /// <param name="nullValue">The value to return if the value doesn't exist</param>

@@ -34,9 +34,9 @@ public static class CoreHelper
         services.AddTransient<Elvavex.Services.ContentEventService>();
         services.AddTransient<Elvavex.Services.FileService>();
         services.AddTransient<IFileContentService, Elvavex.Persistency.FileContentService>();
-        // ContentServiceOptions is resolved as a plain singleton, and the configure callback is
-        // registered through the options system.
-        services.AddSingleton<Elvavex.Contents.ContentServiceOptions>();
+        // ContentServiceOptions is resolved from the options system, so it carries the configure
+        // callback.
+        services.AddSingleton(sp => sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<Elvavex.Contents.ContentServiceOptions>>().Value);
         if (configureContentService != null)
             services.Configure(configureContentService);
         services.AddSingleton<Elvavex.Services.SchemaResourceOptions>();

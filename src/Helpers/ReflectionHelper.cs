@@ -1,5 +1,4 @@
 using Elvavex.Common;
-using Serialize.Linq.Serializers;
 using System;
 using System.Collections;
 using System.Collections.Generic;

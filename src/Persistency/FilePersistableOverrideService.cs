@@ -1,4 +1,3 @@
-using Elvavex.Data;
 using Elvavex.Helpers;
 using Microsoft.Extensions.Caching.Memory;
 using System.Collections;

@@ -1,6 +1,5 @@
-using Elvavex.Cryptography;
-using Elvavex.Data;
 using Elvavex.Helpers;
+using Microsoft.Extensions.Caching.Memory;
 using Elvavex.Sites;
 using System;
 using System.Collections;
@@ -129,17 +128,20 @@ namespace Elvavex.Persistency
         }
 
         /// <summary>
-        /// Site-scoped items are keyed per site, so the same UUID in a parent and a child site gets
-        /// separate entries; sites themselves are keyed by full name only.
+        /// Site-scoped and repository items are keyed per site or repository, so the same UUID in a
+        /// parent and a child site gets separate entries; sites themselves are keyed by full name
+        /// only.
         /// </summary>
         protected virtual string getCacheKey(T item)
         {
             string key = typeof(T).FullName + "_" + item.UUID;
             if (item is ISitePersistable && !(item is Site))
                 key = ((ISitePersistable)item).SiteName + "_" + key;
+            if (item is IRepositoryPersistable repositoryItem)
+                key = repositoryItem.RepositoryName + "_" + key;
 
             if (item is Site)
-                key = "Site_" + ((Site)item).FullName;
+                key = "Site_" + (item as Site).FullName;
 
             return key;
         }
@@ -196,11 +198,11 @@ namespace Elvavex.Persistency
 
         public void ClearCache()
         {
-            // Reads a private field of the memory cache by reflection, so this depends on that
-            // field keeping its name. Only keys starting with the full type name are removed;
-            // site-prefixed and Site keys do not match.
-            IDictionary cacheDictionary = ReflectionHelper.GetPropertyValue<IDictionary>(cache, "_entries");
-            foreach (var key in cacheDictionary.Keys)
+            // Reads the entry map of the registered MemoryCacheWrapper by reflection, so this
+            // depends on that field keeping its name. Only keys starting with the full type name
+            // are removed; site-prefixed and Site keys do not match.
+            IDictionary cacheDictionary = ReflectionHelper.GetPropertyValue<IDictionary>(cache, "_cache");
+            foreach (var key in cacheDictionary.Keys.Cast<object>().ToList())
             {
                 if (key.ToString().StartsWith(typeof(T).FullName + "_"))
                     cache.Remove(key);

@@ -1,7 +1,4 @@
-using Elvavex.Cryptography;
-using Elvavex.Data;
 using Elvavex.Helpers;
-using Elvavex.Security;
 using Elvavex.Sites;
 using System;
 using System.Collections.Generic;

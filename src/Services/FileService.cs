@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Elvavex.Config;
 using Elvavex.Environments;
 using Elvavex.Helpers;
-using Environment = Elvavex.Environments.Environment;
+using Environment = Elvavex.Environment;
 
 namespace Elvavex.Services;
 

@@ -44,7 +44,7 @@ public class PersistableFileDeleteService
                 continue;
             var fi = new FileInfo(path);
             if(!fi.Exists)
-                fi = new FileInfo(Elvavex.Environments.Environment.Current.MapVirtualPath( path ));
+                fi = new FileInfo(Elvavex.Environment.Current.MapVirtualPath( path ));
             yield return fi;
         }
     }

@@ -2,7 +2,6 @@ using Elvavex;
 using Elvavex.Config;
 using Elvavex.Helpers;
 using Elvavex.Persistency;
-using Elvavex.Platform;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -89,7 +88,7 @@ namespace Elvavex.Sites
             return loadDictionary(item).ContainsKey(item.UUID);
         }
 
-        public Label Get(Label dummy)
+        public Label Get(Label dummy, bool throwIfNotExist = false)
         {
             var labelFromLocalization = loadDictionary(dummy).GetValue<Label, Label>(dummy.UUID, null);
             if (labelFromLocalization == null)

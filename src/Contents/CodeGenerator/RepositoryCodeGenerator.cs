@@ -36,7 +36,7 @@ public class RepositoryCodeGenerator
                 // The cached dll is reused only if it is newer than every schema file; with no
                 // schemas any existing dll counts as newer.
                 var lastChangedFile = schemas.Any() ? schemas
-                                            .Select(it => new FileInfo(it.GetDataFilePath<Schema>()))
+                                            .Select(it => new FileInfo(it.GetFilePath<Schema>()))
                                             .Max(it => it.LastWriteTime): DateTime.MinValue;
                 if (UseFileAssembly && fileInfo.LastWriteTime > lastChangedFile)
                 {

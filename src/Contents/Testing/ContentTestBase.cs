@@ -56,7 +56,7 @@ public abstract class ContentTestBase
         };
         // The global environment must be set before the core services are added, since they may
         // read it while registering.
-        Elvavex.Environments.Environment.Current = en;
+        Elvavex.Environment.Current = en;
         services.AddSingleton<IEnvironment>(en);
 
         services.AddElvavexCore(contentOptions =>

@@ -1,0 +1,6 @@
+namespace Elvavex.Common;
+
+public interface ICloneable<T>
+{
+    T Clone();
+}

@@ -1,0 +1,13 @@
+namespace Elvavex.Config;
+
+public interface IConfig
+{
+}
+
+public interface ISystemConfig : IConfig
+{
+}
+
+public interface IModuleConfig : IConfig
+{
+}

@@ -1,0 +1,8 @@
+namespace Elvavex.Helpers;
+
+public enum ExpressionBooleanOperation
+{
+    And,
+    Or,
+    Xor
+}

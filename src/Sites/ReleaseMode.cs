@@ -1,0 +1,5 @@
+namespace Elvavex.Sites;
+
+public enum ReleaseMode
+{
+}
