@@ -461,16 +461,21 @@ namespace Elvavex.Contents
             // The entity counts as existing from here on, even before SaveChanges runs.
             entity.IsDummy = false;
         }
+        private bool disposed = false;
         public override void Dispose()
         {
             // The event handlers are removed before the base dispose, so no handler runs on a
-            // disposed context.
+            // disposed context. A context from DI is disposed again by its container.
+            if (disposed) return;
+            disposed = true;
             ChangeTracker.StateChanged -= this.ChangeTracker_StateChanged;
             ChangeTracker.Tracked -= this.ChangeTracker_Tracked;
             base.Dispose();
         }
         public override ValueTask DisposeAsync()
         {
+            if (disposed) return ValueTask.CompletedTask;
+            disposed = true;
             ChangeTracker.StateChanged -= this.ChangeTracker_StateChanged;
             ChangeTracker.Tracked -= this.ChangeTracker_Tracked;
             return base.DisposeAsync();

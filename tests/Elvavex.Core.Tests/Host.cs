@@ -24,9 +24,7 @@ public sealed class Host : IDisposable
 
     public Host(Action<IServiceCollection> register = null, bool testing = false)
     {
-        foreach (var (type, name) in new[] { (typeof(PersistableCache), "FullCache"), (typeof(RepositoryDbContext), "initializedSchemas"), (typeof(RepositoryDbContext), "contexts") })
-            ((System.Collections.IDictionary)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-        RepositoryCodeGenerator.UseFileAssembly = false;
+        ClearStaticCaches();
         Root = Path.Combine(Path.GetTempPath(), "elvavex-" + Guid.NewGuid().ToString("N"));
         BinDirectory = Path.Combine(Root, "bin");
         Directory.CreateDirectory(Path.Combine(Root, "Cms_Data"));
@@ -47,8 +45,15 @@ public sealed class Host : IDisposable
             Environment.Current = new ApplicationEnvironment(BinDirectory, () => Provider);
     }
 
+    public static void ClearStaticCaches()
+    {
+        foreach (var (type, name) in new[] { (typeof(PersistableCache), "FullCache"), (typeof(RepositoryDbContext), "initializedSchemas"), (typeof(RepositoryDbContext), "contexts") })
+            ((System.Collections.IDictionary)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        RepositoryCodeGenerator.UseFileAssembly = false;
+    }
+
     /// <summary>
-    /// Stores repository "name" with an Article schema (Title, Number) as JSON.
+    /// Stores repository "name" with an Article schema (Title, Number, Attachment) as JSON.
     /// </summary>
     public static Repository Repository(string name, params Column[] extraColumns)
     {
@@ -57,6 +62,7 @@ public sealed class Host : IDisposable
         {
             new Column { Name = "Title", DataType = DataType.String, Length = 200, AllowNull = true },
             new Column { Name = "Number", DataType = DataType.String, Length = 20, AllowNull = true },
+            new Column { Name = "Attachment", DataType = DataType.String, AllowNull = true },
         }.Concat(extraColumns)).Save();
         return repository;
     }
@@ -75,4 +81,5 @@ public class Article : ContentBase
     public Article() : base(nameof(Article)) { }
     public string Title { get; set; }
     public string Number { get; set; }
+    public string Attachment { get; set; }
 }
