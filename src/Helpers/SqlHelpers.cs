@@ -27,7 +27,17 @@ public static class SqlHelpers
     }
 
     /// <summary>
-    /// The SQL text that the query runs.
+    /// The SQL text that the query runs, or null for a query that cannot be translated.
     /// </summary>
-    public static string GetSql<T>(this IQueryable<T> query) => query.ToQueryString();
+    public static string GetSql<T>(this IQueryable<T> query)
+    {
+        try
+        {
+            return query.ToQueryString();
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
+    }
 }
