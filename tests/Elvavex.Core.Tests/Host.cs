@@ -79,6 +79,7 @@ public sealed class Host : IDisposable
 public class Article : ContentBase
 {
     public Article() : base(nameof(Article)) { }
+    protected Article(string schemaName) : base(schemaName) { }
     public string Title { get; set; }
     public string Number { get; set; }
     public string Attachment { get; set; }
