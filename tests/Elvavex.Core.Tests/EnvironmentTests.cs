@@ -37,8 +37,8 @@ public class EnvironmentTests
         var builder = Assert.IsType<ShopBuilder>(Environment.GetService<IRepositoryBuilder>("shop"));
         Assert.Equal(5, builder.Priority);
         Assert.IsType<SqlServerStandIn.SqliteRepositoryBuilder>(Environment.GetService<IRepositoryBuilder>("base"));
-        var error = Assert.ThrowsAny<Exception>(() => Environment.GetService<FileService>("shop"));
-        Assert.Contains("KeyDependencyFactory", error.Message);
+        var error = Assert.Throws<Exception>(() => Environment.GetService<Elvavex.Payments.IPaymentService>("shop"));
+        Assert.StartsWith("Cannot find reistered factory", error.Message);
     }
 
     [Fact]
