@@ -200,7 +200,7 @@ namespace Elvavex.Persistency
         {
             // Reads the entry map of the registered MemoryCacheWrapper by reflection, so this
             // depends on that field keeping its name. Only keys starting with the full type name
-            // are removed; site-prefixed and Site keys do not match.
+            // are removed; site- and repository-prefixed and Site keys do not match.
             IDictionary cacheDictionary = ReflectionHelper.GetPropertyValue<IDictionary>(cache, "_cache");
             foreach (var key in cacheDictionary.Keys.Cast<object>().ToList())
             {
