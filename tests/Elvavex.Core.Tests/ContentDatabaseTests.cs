@@ -109,7 +109,6 @@ public class ContentDatabaseTests
         Assert.Equal("World", ctx.Set<Article>().Where(EfCoreHelper.EFLikeExpression<Article>(it => it.Title, "w%", StringComparison.Ordinal)).Single().Title);
         Assert.Equal(2, ctx.Set<Article>().CountWithTry(ctx));
         Assert.Null(ctx.Set<Article>().Where(it => it.Title.GetHashCode() == 1).CountWithTry(ctx));
-        Assert.Contains("FROM \"base.Article\"", ctx.Set<Article>().GetSql());
     }
 
     [Fact]

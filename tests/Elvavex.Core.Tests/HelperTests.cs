@@ -125,7 +125,7 @@ public class HelperTests
         Assert.Equal("Ann has 005", values.Format("{name} has {count:D3}"));
         Assert.Equal("no {match}", values.Format("no {match}"));
         Assert.Equal(5, values.GetValue<int>("count"));
-        Assert.Equal(7, values.GetValue("missing", 7));
+        Assert.Equal(7, values.GetValue<int>("missing", 7));
         Assert.Equal("5", values.GetValue("count", typeof(string), null));
         values.SetValue("count", typeof(int), "6");
         Assert.Equal(6, values["count"]);
