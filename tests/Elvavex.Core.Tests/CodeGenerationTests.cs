@@ -79,19 +79,20 @@ public class CodeGenerationTests
         {
             var generator = new RepositoryCodeGenerator();
             var stored = schemas(repository);
-            Thread.Sleep(20);
+            var schemaFile = stored.Single().GetFilePath();
+            File.SetLastWriteTime(schemaFile, DateTime.Now.AddMinutes(-1));
             var first = generator.GenerateAssembly(repository, s => null, null, stored);
             var written = File.GetLastWriteTimeUtc(dll);
+
+            // The cached dll is loaded into a collectible context; a new one from its file.
             var cached = generator.GenerateAssembly(repository, s => null, null, stored);
-            Assert.NotSame(first, cached);
+            Assert.False(first.IsCollectible);
+            Assert.True(cached.IsCollectible);
             Assert.Equal(written, File.GetLastWriteTimeUtc(dll));
             Assert.NotNull(cached.GetTypes().Single(it => it.Name == "GeneratedContext"));
 
-            Thread.Sleep(20);
-            var schema = new Schema(new Repository(repository), "Article").AsActual();
-            schema.Save();
-            generator.GenerateAssembly(repository, s => null, null, schema);
-            Assert.True(File.GetLastWriteTimeUtc(dll) > written);
+            File.SetLastWriteTime(schemaFile, DateTime.Now.AddMinutes(1));
+            Assert.False(generator.GenerateAssembly(repository, s => null, null, stored).IsCollectible);
         }
         finally
         {
