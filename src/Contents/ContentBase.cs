@@ -64,7 +64,7 @@ public abstract class ContentBase : IPersistable, IKeyService<string>
     /// </summary>
     public virtual IEnumerable<Expression<Func<ContentBase, string>>> GetFileProperties()
     {
-        var folder = Elvavex.Environment.GetService<FileService>().GetUrl("", this);
+        var folder = Environment.GetService<FileService>().GetUrl("", this);
         var parameter = Expression.Parameter(typeof(ContentBase));
         return GetType().GetProperties()
             .Where(it => it.PropertyType == typeof(string) && it.CanRead && ((string)it.GetValue(this))?.StartsWith(folder) == true)
