@@ -310,9 +310,14 @@ namespace Elvavex.Contents
             // tracked instance. If no row exists, the entity is saved as new.
             var originalItem = this.Set<T>().FirstOrDefault(it => it.UUID == entity.UUID);
             if (originalItem != null)
+            {
                 this.Entry(originalItem)
                     .CurrentValues
                     .SetValues(entity);
+                // SetValues copies the detached date over the one stamped when the item turned
+                // Modified, so a changed item is stamped again.
+                if (this.Entry(originalItem).State == EntityState.Modified) originalItem.UtcLastModificationDate = DateTime.UtcNow;
+            }
             else
                 save(entity, null);
 

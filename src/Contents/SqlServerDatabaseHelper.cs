@@ -97,8 +97,8 @@ public class SqlServerDatabaseHelper : IDatabaseHelper
     public virtual int GetMinorVersion(decimal version)
     {
         string[] versions = version.ToString(System.Globalization.CultureInfo.InvariantCulture).Split('.');
-        if (versions.Length >= 2 && versions[1].TrimStart('0').Length != 0)
-            return Convert.ToInt32(versions[1].TrimStart('0'));
+        if (versions.Length >= 2 && versions[1].Trim('0').Length != 0)
+            return Convert.ToInt32(versions[1].Trim('0'));
         return 0;
     }
 

@@ -301,10 +301,10 @@ namespace Elvavex.Persistency
             {
                 return deserialize(path, dummy);
             }
-            else if (dummy is ISitePersistable && !(dummy is Site)) // Vlozime i do site priestoru rodica k pripade ze je vlozen v viacerych site priestoroch (je rozdielny len SiteName a OriginalSite, ak je IsLocalized == false)
+            else if (dummy is ISitePersistable sitem && !(dummy is Site) && new Site(sitem.SiteName).Parent != null) // Vlozime i do site priestoru rodica k pripade ze je vlozen v viacerych site priestoroch (je rozdielny len SiteName a OriginalSite, ak je IsLocalized == false)
             {
                 // Inheritance applies only to site-scoped items other than sites; throwIfNotExist
-                // is passed up the chain.
+                // is passed up the chain, and the top site throws below.
                 return this.GetFromParentSite(dummy as ISitePersistable, throwIfNotExist) ?? default(T);
             }
             else

@@ -184,7 +184,9 @@ namespace Elvavex.Persistency
             var dictionary = loadDictionary(item);
             return dictionary.Labels.ContainsKey(item.UUID);
         }
-        public Label Get(Label dummy, bool throwIfNotExist = false)
+        public Label Get(Label dummy, bool throwIfNotExist = false) => Get(dummy, throwIfNotExist, ForceCreateLabels);
+
+        Label Get(Label dummy, bool throwIfNotExist, bool forceCreateLabels)
         {
             var dictionary = loadDictionary(dummy);
 
@@ -194,10 +196,10 @@ namespace Elvavex.Persistency
                 Site site = new Site(dummy.SiteName);
                 if (site.Parent != null)
                 {
-                    // Parent labels are found by walking up one site at a time; the result is
-                    // cloned so the parent's stored instance is not changed.
+                    // Parent labels are found by walking up one site at a time, creating none; the
+                    // result is cloned so the parent's stored instance is not changed.
                     var pl = new Label(site.Parent, dummy.Category, dummy.UUID, dummy.Value);
-                    pl = this.Get(pl, false);
+                    pl = this.Get(pl, false, false)?.Clone<Label>();
                     if (pl != null)
                     {
                         if (string.IsNullOrEmpty(pl.OriginalSite))
@@ -205,14 +207,14 @@ namespace Elvavex.Persistency
 
                         pl.SiteName = site.FullName;
                         pl.IsLocalized = false;
-                        return pl.Clone<Label>();
+                        return pl;
                     }
                 }
             }
             else
                 label.Init(dummy);
 
-            if (label == null && ForceCreateLabels)
+            if (label == null && forceCreateLabels)
             {
                 this.Save(dummy);
                 label = this.Get(dummy);

@@ -19,15 +19,15 @@ public class FileService
     /// <returns>Url to reference file.</returns>
     public virtual string GetUrl(string fileName, object target)
     {
-        // Without a target, the file goes to the shared /tmp area.
+        // Without a target, the file goes to the shared /temp area.
         if (target == null)
-            return "/tmp/" + fileName;
+            return "/temp/" + fileName;
 
         switch (target)
         {
-            // A repository maps to its content folder; the file name is not part of the result.
+            // A repository maps to its content folder, where the file is named.
             case Repository repo:
-                return "/Cms_Data/Contents/" + repo.Name;
+                return "/Cms_Data/Contents/" + repo.Name + "/" + fileName;
             case ContentBase content:
                 // Content files sit under the item's folder when it has one, otherwise under its
                 // schema. In both cases they are grouped by the item's UUID.

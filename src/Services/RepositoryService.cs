@@ -37,7 +37,7 @@ public class RepositoryService
             }
             schema.Save();
         }
-        return schema;
+        return schema.AsActual(false) ?? schema;
     }
 
     private Schema getSchemaFromContentType(string repositoryName, Type type)
@@ -87,7 +87,7 @@ public class RepositoryService
         // The base schema is not saved here; if it is not stored, its definition is taken from the
         // embedded resource.
         baseSchema = baseSchema.AsActual(false) == null ? GetResourceSchema(baseSchema) : baseSchema.AsActual(false);
-        descendantSchema.Columns = new(baseSchema.Columns);
+        descendantSchema.Columns = new(baseSchema.Columns.Select(it => it.DeepClone()));
         var attr = Helpers.ReflectionHelper.GetAttribute<SchemaAttribute>(descendant);
         if (attr != null && attr.SchemaInitialization != null)
         {

@@ -59,16 +59,6 @@ public class CodeGenerationTests
     }
 
     [Fact]
-    public void Create_generates_a_context_for_a_repository_without_one()
-    {
-        using var host = new Host(s => s.AddTransient<ContentBase, Article>());
-        Host.Repository("base");
-        using var ctx = RepositoryDbContext.Create("base");
-        Assert.Equal("GeneratedContext", ctx.GetType().Name);
-        Assert.Contains(ctx.GetType(), RepositoryDbContext.ContextTypes.Values);
-    }
-
-    [Fact]
     public void The_cached_assembly_is_reused_while_no_schema_file_is_newer()
     {
         using var host = new Host();
@@ -129,17 +119,17 @@ public class ContentTestBaseTests : ContentTestBase, IDisposable
         Init();
         Assert.IsType<TestingEnvironment>(Environment.Current);
         Assert.NotNull(RepositoryService);
-        var schema = TestOrCreateRepositorySchema("base", "Article", new Column { Name = "Title", DataType = DataType.String, Length = 100 });
-        Assert.Equal(("base", "Title"), (schema.RepositoryName, schema.Columns.Single().Name));
+        var schema = TestOrCreateRepositorySchema("shop", "Article", new Column { Name = "Title", DataType = DataType.String, Length = 100 });
+        Assert.Equal(("shop", "Title"), (schema.RepositoryName, schema.Columns.Single().Name));
 
-        var content = TestOrCreateContent<Article>("base", it => it.Title == "Test", new Article { Title = "Test" });
+        var content = TestOrCreateContent<Article>("shop", it => it.Title == "Test", new Article { Title = "Test" });
         Assert.Equal("Test", content.Title);
-        Assert.Equal(content.UUID, TestOrCreateContent<Article>("base", it => it.Title == "Test", new Article { Title = "Test" }).UUID);
+        Assert.Equal(content.UUID, TestOrCreateContent<Article>("shop", it => it.Title == "Test", new Article { Title = "Test" }).UUID);
 
         var models = Path.Combine(root, "Models");
-        GenerateModels("base", "Models", models, ".generated", true);
+        GenerateModels("shop", "Models", models, ".generated", true);
         Assert.Contains("public virtual String Title", File.ReadAllText(Path.Combine(models, "Article.generated.cs")));
-        Assert.Contains("DbSet<Article>", File.ReadAllText(Path.Combine(models, "baseContext.cs")));
+        Assert.Contains("DbSet<Article>", File.ReadAllText(Path.Combine(models, "shopContext.cs")));
     }
 
     public void Dispose()

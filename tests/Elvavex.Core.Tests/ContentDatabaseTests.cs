@@ -58,10 +58,11 @@ public class ContentDatabaseTests
         }
         using (var ctx = RepositoryDbContext.Create("base"))
         {
-            ctx.SaveDetached(new Article { UUID = first.UUID, Title = "Changed", Repository = "base", UtcCreationDate = stored.UtcCreationDate, Sequence = 1 });
+            ctx.SaveDetached(new Article { UUID = first.UUID, Title = "Changed", Repository = "base", UtcCreationDate = stored.UtcCreationDate, UtcLastModificationDate = stored.UtcLastModificationDate, Sequence = 1 });
             ctx.SaveChanges();
         }
         Assert.Equal("Changed", article(first.UUID).Title);
+        Assert.True(article(first.UUID).UtcLastModificationDate > stored.UtcLastModificationDate);
     }
 
     [Fact]

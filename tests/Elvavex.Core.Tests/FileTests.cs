@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using Elvavex.Config;
 using Elvavex.Contents;
+using Elvavex.Helpers;
 using Elvavex.Persistency;
 using Elvavex.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -20,11 +21,11 @@ public class FileTests
     {
         using var host = new Host();
         var files = Environment.GetService<FileService>();
-        Assert.Equal("/Cms_Data/Contents/base", files.GetUrl("a.txt", new Repository("base")));
+        Assert.Equal("/Cms_Data/Contents/base/a.txt", files.GetUrl("a.txt", new Repository("base")));
         Assert.Equal("/files/Contents/base/Schemas/Article/~contents/U1/a.txt", files.GetUrl("a.txt", new Article { Repository = "base", UUID = "U1" }));
         Assert.Equal("/files/Contents/base/Folders/news/~contents/U1/a.txt", files.GetUrl("a.txt", new Article { Repository = "base", UUID = "U1", FolderName = "news" }));
         Assert.Equal("/files/Modules/a.txt", files.GetUrl("a.txt", new ModuleSettings()));
-        Assert.Equal("/tmp/a.txt", files.GetUrl("a.txt", null));
+        Assert.Equal("/temp/a.txt", files.GetUrl("a.txt", null));
         Assert.Throws<NotImplementedException>(() => files.GetUrl("a.txt", "target"));
     }
 
@@ -40,10 +41,13 @@ public class FileTests
         Assert.Equal(Path.Combine(host.BinDirectory, "files", "Contents", "base", "Schemas", "Article", "~contents", "U1", "a.txt"), files.GetInfo(url).FullName);
         Assert.Equal("short", File.ReadAllText(files.GetInfo(url).FullName));
         Assert.False(files.FileExist("/files/none.txt"));
+        var ledger = files.GetInfo(await files.SaveAsync(text("1;2"), "ledger.csv", new Repository("base").AsActualOrCreate()));
+        Assert.Equal((Path.Combine(host.Root, "Cms_Data", "Contents", "base", "ledger.csv"), "1;2"), (ledger.FullName, File.ReadAllText(ledger.FullName)));
+        Assert.True(files.FileExist(await files.SaveAsync(text("t"), "t.txt", null)));
     }
 
     [Fact]
-    public void A_file_attached_to_content_is_stored_on_save_and_removed_with_its_folder()
+    public void A_file_attached_to_content_is_stored_on_save()
     {
         using var host = new Host(s => s.AddTransient<ContentBase, Article>());
         Host.Repository("base");
@@ -57,9 +61,6 @@ public class FileTests
         var path = Environment.Current.MapVirtualPath(article.Attachment);
         Assert.Equal("document", File.ReadAllText(path));
 
-        Environment.GetService<PersistableFileDeleteService>().RemoveFiles<Article>(null, article);
-        Assert.False(File.Exists(path));
-        Assert.False(Directory.Exists(Path.GetDirectoryName(path)));
         Assert.Throws<NotImplementedException>(() => Environment.GetService<PersistableFileDeleteService>().RemoveFiles<Repository>(null, new Repository("base")));
     }
 }

@@ -20,6 +20,7 @@ public class SchemaTests
         public Schema Initialize(Schema schema)
         {
             schema.Columns.Add(new Column { Name = "Discount", DataType = DataType.Decimal, AllowNull = true });
+            schema["Price"].AllowNull = false;
             return schema;
         }
     }
@@ -56,6 +57,7 @@ public class SchemaTests
         Assert.Equal(new[] { "Name", "Price" }, schema.Columns.Select(it => it.Name));
         Assert.Equal(DataType.Decimal, schema["price"].DataType);
         Assert.True(File.Exists(Path.Combine(h.Root, "Cms_Data", "Contents", "base", "Schemas", "Product.json")));
+        Assert.Equal(new[] { "Name", "Price" }, service.CheckSchema<Product>("base").Columns.Select(it => it.Name));
 
         Assert.Null(service.CheckSchema<Unknown>("base"));
         Assert.Null(service.CheckSchema<Product>("other", false).AsActual());
@@ -69,7 +71,12 @@ public class SchemaTests
         var schema = service.CheckDescendantSchema<Product, DiscountedProduct>("base");
         Assert.Equal(new[] { "Name", "Price", "Discount" }, schema.Columns.Select(it => it.Name));
         Assert.Equal(new[] { "Name", "Price", "Discount" }, new Schema(new Repository("base"), "DiscountedProduct").AsActual().Columns.Select(it => it.Name));
+        Assert.False(schema["Price"].AllowNull);
         Assert.Null(new Schema(new Repository("base"), "Product").AsActual());
+
+        service.CheckSchema<Product>("shop");
+        service.CheckDescendantSchema<Product, DiscountedProduct>("shop");
+        Assert.True(new Schema(new Repository("shop"), "Product").AsActual()["Price"].AllowNull);
         Assert.Throws<Exception>(() => service.CheckDescendantSchema("base", typeof(Product), typeof(string)));
     }
 }

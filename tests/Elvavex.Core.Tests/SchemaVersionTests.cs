@@ -10,7 +10,7 @@ public class SchemaVersionTests
         => new Schema(new Repository("base"), "Ledger", columns.Select(it => new Column { Name = it, DataType = DataType.String, Length = 50 })) { Version = version };
 
     static List<string> columns(RepositoryDbContext ctx, string table)
-        => ctx.GetQuery($"SELECT name FROM pragma_table_info('{table}')", r => r.GetString(0)).ToList();
+        => ctx.GetQuery("SELECT name FROM pragma_table_info(@table)", r => r.GetString(0), new Microsoft.Data.Sqlite.SqliteParameter("@table", table)).ToList();
 
     [Fact]
     public void A_raised_minor_version_adds_and_drops_columns_and_runs_registered_scripts_in_order()
@@ -45,7 +45,7 @@ public class SchemaVersionTests
     public void Minor_versions_are_the_digits_after_the_point()
     {
         var helper = new SqlServerDatabaseHelper();
-        Assert.Equal((5, 5, 0, 12), (helper.GetMinorVersion(2.05m), helper.GetMinorVersion(2.5m), helper.GetMinorVersion(2.00m), helper.GetMinorVersion(3.12m)));
+        Assert.Equal((5, 5, 0, 12), (helper.GetMinorVersion(2.05m), helper.GetMinorVersion(2.50m), helper.GetMinorVersion(2.00m), helper.GetMinorVersion(3.12m)));
         Assert.Equal((2.12m, 2.5m, 2m), (helper.SetMinorVersion(2.3m, 12), helper.SetMinorVersion(2m, 5), helper.SetMinorVersion(2.7m, 0)));
         Assert.Throws<Exception>(() => helper.SetMinorVersion(2m, 10));
     }

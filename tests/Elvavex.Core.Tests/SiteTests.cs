@@ -66,6 +66,7 @@ public class SiteTests
         var inherited = new HtmlBlock(cz, "footer").AsActual();
         Assert.Equal(("main footer", "main~cz", "main", false), (inherited.Body, inherited.SiteName, inherited.OriginalSite, inherited.IsLocalized));
         Assert.Null(new HtmlBlock(cz, "missing").AsActual());
+        Assert.Throws<Exception>(() => new HtmlBlock(cz, "missing").AsActual(true));
 
         inherited.Body = "cz footer";
         inherited.Save();
@@ -89,8 +90,10 @@ public class SiteTests
         var stored = new ConfigSerializer().Deserialize<Dictionary<string, Label>>(File.ReadAllText(file), ex => ex.Message);
         Assert.Equal(new[] { "Contact", "Home" }, stored.Keys.OrderBy(it => it));
         Assert.Equal("Domů", new Label(cz, "Home") { Category = "Menu" }.AsActual().Value);
+        var own = new Label(main, "Contact") { Category = "Menu" }.AsActual();
         var inherited = new Label(cz, "Contact") { Category = "Menu" }.AsActual();
         Assert.Equal(("Contact", "main~cz", "main", false), (inherited.Value, inherited.SiteName, inherited.OriginalSite, inherited.IsLocalized));
+        Assert.Equal(("main", null), (own.SiteName, own.OriginalSite));
         Assert.Null(new Label(cz, "Home").AsActual());
         Assert.Throws<Exception>(() => new Label(cz, "Missing").AsActual(true));
         Assert.Equal(new[] { "Contact", "Home" }, PersistableHelper.GetService<Label>().All(new Label(main, "*") { Category = "Menu" }).Select(it => it.Name).OrderBy(it => it));
@@ -100,18 +103,19 @@ public class SiteTests
     public void Force_create_labels_stores_a_missing_label()
     {
         using var host = new Host();
-        var (main, _) = sites();
+        var (main, cz) = sites();
         Elvavex.Persistency.LabelsPersistableService.ForceCreateLabels = true;
         try
         {
-            var label = new Label(main, "Title", "Default title").AsActual();
+            var label = new Label(cz, "Title", "Default title").AsActual();
             Assert.Equal("Default title", label.Value);
         }
         finally
         {
             Elvavex.Persistency.LabelsPersistableService.ForceCreateLabels = false;
         }
-        Assert.True(PersistableHelper.GetService<Label>().Exists(new Label(main, "Title")));
+        Assert.True(PersistableHelper.GetService<Label>().Exists(new Label(cz, "Title")));
+        Assert.False(PersistableHelper.GetService<Label>().Exists(new Label(main, "Title")));
     }
 
     [Fact]

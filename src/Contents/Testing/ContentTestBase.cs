@@ -89,9 +89,8 @@ public abstract class ContentTestBase
                 c.SaveChanges();
             }
         }
-        // The lookup after saving goes through the "base" repository, not repositoryName, so the
-        // record must be readable there or this throws.
-        using (var c = RepositoryDbContext.Create("base"))
+        // The saved record is read back from its own repository.
+        using (var c = RepositoryDbContext.Create(repositoryName))
         {
             var query = c.Set<T>().AsQueryable();
             if (filter != null) query = query.Where(filter);
