@@ -25,12 +25,12 @@ namespace Elvavex.Contents
 
         /// <summary>
         /// Fills UserKey from the property named by the type's UserKeyAttribute; the compiled
-        /// getter is cached per type name. Empty source leaves UserKey unchanged.
+        /// getter is cached per full type name. Empty source leaves UserKey unchanged.
         /// </summary>
         public void Generate<T>(T entity, Func<string, bool> findByUserKey)
             where T : ContentBase
         {
-            string typeName = typeof(T).Name;
+            string typeName = typeof(T).FullName;
             var expr = getExpressions.GetValue<Func<T, string>>(typeName);
             if (expr == null)
             {

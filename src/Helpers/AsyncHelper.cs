@@ -81,6 +81,8 @@ public static class AsyncHelper
         return al;
     }
 
+    static readonly SemaphoreSlim lockerSemaphore = new SemaphoreSlim(1, 1);
+
     public class AsyncLocker : IDisposable
     {
         protected System.Threading.SemaphoreSlim semaphore;
@@ -91,22 +93,22 @@ public static class AsyncHelper
         public AsyncLocker() { }
 
         /// <summary>
-        /// Each locker owns a new semaphore, so two lockers never exclude each other. The timeout
-        /// and token are accepted but not passed to WaitAsync.
+        /// Lockers without a semaphore of their own share one, so they exclude each other. A wait
+        /// that timed out leaves the locker unlocked.
         /// </summary>
-        internal protected virtual Task lockAsync(int timeout, CancellationToken cancellationToken)
+        internal protected virtual async Task lockAsync(int timeout, CancellationToken cancellationToken)
         {
             if (semaphore == null)
-                semaphore = new SemaphoreSlim(1, 1);
+                semaphore = lockerSemaphore;
 
             // This is set before the canLock check so Dispose still releases when a subclass
             // turned locking off. Subclasses control that through canLock and canRelease.
             isLocked = true;
 
             if(!canLock)
-                return Task.CompletedTask;
+                return;
 
-            return semaphore.WaitAsync();
+            isLocked = await semaphore.WaitAsync(timeout, cancellationToken);
         }
 
         public virtual void Dispose()

@@ -360,16 +360,14 @@ public static class CollectionHelpers
     }
 
     /// <summary>
-    /// This removes and returns the last item, or default for a null or empty list. Remove drops
-    /// the first equal element, which may sit earlier than the last one when the list holds
-    /// duplicates.
+    /// This removes and returns the last item, or default for a null or empty list.
     /// </summary>
     public static T Pop<T> (this List <T> list)
     {
         if (list == null || !list.Any())
             return default;
         T res = list.Last();
-        list.Remove(res);
+        list.RemoveAt(list.Count - 1);
         return res;
     }
 }

@@ -14,10 +14,10 @@ public static class ExceptionHelpers
             return detail.GetDetail(html);
 
         var builder = new StringBuilder();
-        builder.Append(html ? "<div class=\"error-detail\">\\n" : "");
+        builder.Append(html ? "<div class=\"error-detail\">\n" : "");
         builder.AppendLine(html ? "<div class=\"error-message\">" + exception.Message + "</div>" : exception.Message);
         builder.AppendLine(html ? "<hr />" : "--------------------------------------------------------");
-        builder.Append(html ? "<div class=\"error-stack\">\\n" : "");
+        builder.Append(html ? "<div class=\"error-stack\">\n" : "");
 
         for (var ex = exception; ex != null; ex = ex.InnerException)
         {
@@ -32,7 +32,7 @@ public static class ExceptionHelpers
             }
             builder.AppendLine(stackTrace);
         }
-        builder.Append(html ? "</div></div>\\n" : "");
+        builder.Append(html ? "</div></div>\n" : "");
 
         return builder.ToString();
     }

@@ -574,13 +574,11 @@ namespace Elvavex.Helpers
         public static void SetPropertyValueForExpression(this LambdaExpression propertyExpression, object target, object value)
         {
             // GetMemberExpressions visits outermost first, so for x => x.A.B.C the list is C, B,
-            // A. Skipping the first and reading the rest walks A then B, and C is set on that
-            // result.
+            // A. Skipping the first and reading the rest backwards walks A then B, and C is set on
+            // that result.
             List<MemberExpression> members = GetMemberExpressions(propertyExpression);
 
-            // This reads in list order B then A, which matches the path only when the chain is a
-            // single hop deep.
-            foreach (var expression in members.Skip(1)) //skip first
+            foreach (var expression in members.Skip(1).Reverse()) //skip first
                 target = ((PropertyInfo)expression.Member).GetValue(target);
 
             var info = (PropertyInfo)members.First().Member;
@@ -737,10 +735,9 @@ namespace Elvavex.Helpers
             if ((t == typeof(decimal) || t == typeof(decimal?)) && source is string)
                return (T)(object)decimal.Parse(source.ToString());
 
-            // Converts to typeof(T), not the unwrapped t, and falls back to the current thread
-            // culture when no format is given, so "1,5" and "1.5" parse differently depending on
-            // culture.
-            return (T)Convert.ChangeType(source, typeof(T), format ?? System.Threading.Thread.CurrentThread.CurrentCulture);
+            // Converts to the unwrapped t, and falls back to the current thread culture when no
+            // format is given, so "1,5" and "1.5" parse differently depending on culture.
+            return (T)Convert.ChangeType(source, t, format ?? System.Threading.Thread.CurrentThread.CurrentCulture);
         }
 
 

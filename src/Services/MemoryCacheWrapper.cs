@@ -68,7 +68,7 @@ public class MemoryCacheWrapper : IMemoryCache
             _cache.SetValue( key, ret );
         }
         // Eviction removes the entry from the tracking map so the counts stay in step with the
-        // cache.
+        // cache; a replaced entry leaves its key tracked for the entry that replaced it.
         ret.PostEvictionCallbacks.Add(new PostEvictionCallbackRegistration
         {
             EvictionCallback = entryRemoved
@@ -80,7 +80,7 @@ public class MemoryCacheWrapper : IMemoryCache
     {
         lock (_cache)
         {
-            if (_cache.ContainsKey(key))
+            if (reason != EvictionReason.Replaced && _cache.ContainsKey(key))
                 _cache.Remove( key );
         }
     }

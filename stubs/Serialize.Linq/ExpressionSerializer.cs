@@ -37,6 +37,7 @@ namespace Serialize.Linq.Serializers
             {
                 ["declaringType"] = typeName(method.DeclaringType),
                 ["name"] = method.Name,
+                ["returnType"] = typeName(method.ReturnType),
                 ["genericArguments"] = array(method.IsGenericMethod ? method.GetGenericArguments().Select(it => (JsonNode)typeName(it)) : []),
                 ["parameters"] = array(method.GetParameters().Select(it => (JsonNode)typeName(it.ParameterType)))
             };
@@ -48,10 +49,12 @@ namespace Serialize.Linq.Serializers
                 return null;
             var genericArguments = node["genericArguments"].AsArray().Select(type).ToArray();
             var parameters = node["parameters"].AsArray().Select(type).ToArray();
+            // Operators such as op_Explicit are overloaded by their return type as well.
+            var returnType = type(node["returnType"]);
             return type(node["declaringType"]).GetMethods(AllMembers)
                 .Where(it => it.Name == (string)node["name"] && it.GetGenericArguments().Length == genericArguments.Length)
                 .Select(it => it.IsGenericMethodDefinition ? it.MakeGenericMethod(genericArguments) : it)
-                .First(it => it.GetParameters().Select(p => p.ParameterType).SequenceEqual(parameters));
+                .First(it => it.ReturnType == returnType && it.GetParameters().Select(p => p.ParameterType).SequenceEqual(parameters));
         }
 
         static JsonObject constant(object value, Type valueType) => new JsonObject

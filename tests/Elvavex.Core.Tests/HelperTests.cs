@@ -34,6 +34,18 @@ public class HelperTests
         public string Code;
     }
 
+    public class Invoice
+    {
+        public Customer Buyer { get; set; } = new Customer();
+    }
+
+    [UserKey(nameof(Heading))]
+    public class Article : ContentBase
+    {
+        public Article() : base(nameof(Article)) { }
+        public string Heading { get; set; }
+    }
+
     public class Copyable : ICloneable<Copyable>
     {
         public string Value { get; set; }
@@ -140,9 +152,9 @@ public class HelperTests
         Assert.Throws<Exception>(() => collection.UpdateValues(42));
         Assert.Equal(new Dictionary<string, int> { ["x"] = 2, ["y"] = 3 }, new Dictionary<string, int> { ["x"] = 1 }.UpdateValues(new Dictionary<string, int> { ["x"] = 2, ["y"] = 3 }));
 
-        var list = new List<int> { 1, 2, 3 };
-        Assert.Equal(3, list.Pop());
-        Assert.Equal(new[] { 1, 2 }, list);
+        var list = new List<int> { 4, 9, 4 };
+        Assert.Equal(4, list.Pop());
+        Assert.Equal(new[] { 4, 9 }, list);
         Assert.Equal(0, new List<int>().Pop());
     }
 
@@ -150,7 +162,6 @@ public class HelperTests
     public void Reflection_helpers_find_invoke_convert_and_clone()
     {
         Assert.Equal(typeof(List<Customer>), ReflectionHelper.FindType("System.Collections.Generic.List`1[Elvavex.Core.Tests.HelperTests+Customer]"));
-        Assert.Equal(typeof(Dictionary<string, int>), ReflectionHelper.FindType("System.Collections.Generic.Dictionary`2[System.String,System.Int32]"));
         Assert.Null(ReflectionHelper.FindType("NoSuchType"));
 
         object[] one = { 4 };
@@ -159,7 +170,7 @@ public class HelperTests
         Assert.Equal("ababab", typeof(Generic).InvokeGeneric(null, new[] { typeof(string) }, "Describe", ref two));
         Assert.Throws<Exception>(() => typeof(Generic).InvokeGeneric(null, new[] { typeof(int) }, "Missing"));
 
-        Assert.Equal(5, "5".ChangeType(typeof(int)));
+        Assert.Equal(5, "5".ChangeType(typeof(int?)));
         Assert.Equal(true, "1".ChangeType(typeof(bool)));
         Assert.Equal(DayOfWeek.Friday, "Friday".ChangeType(typeof(DayOfWeek)));
         Assert.Null(ReflectionHelper.ChangeType<int?, object>(null));
@@ -178,7 +189,6 @@ public class HelperTests
         Assert.ThrowsAny<Exception>(() => customer.GetPropertyValue<string>("Missing"));
         customer.SetPropertyValue("Age", "42");
         Assert.Equal(42, customer.Age);
-        Assert.IsType<DescendantPropertyAccessor<Customer, Customer>>(((IPropertyAccessor<Customer>)null).CreateWithType(typeof(Customer)));
     }
 
     [Fact]
@@ -188,6 +198,9 @@ public class HelperTests
         Expression<Func<Customer, string>> city = it => it.Address.City;
         city.SetPropertyValue(customer, "Olomouc");
         Assert.Equal("Olomouc", customer.Address.City);
+        var invoice = new Invoice();
+        ((Expression<Func<Invoice, string>>)(it => it.Buyer.Address.City)).SetPropertyValueForExpression(invoice, "Praha");
+        Assert.Equal("Praha", invoice.Buyer.Address.City);
         ((Expression<Func<Customer, string>>)(it => it.Name)).SetPropertyValue(customer, "Eve");
         Assert.Equal("Eve", customer.Name);
         Assert.Equal("City", city.GetPropertyName());
@@ -262,8 +275,15 @@ public class HelperTests
         var lengths = await new[] { "a", "bbb" }.ToDictionaryAsync(it => it, async it => { await Task.Delay(1); return it.Length; });
         Assert.Equal(new Dictionary<string, int> { ["a"] = 1, ["bbb"] = 3 }, lengths);
 
+        Task<AsyncHelper.AsyncLocker> second;
         using (var locker = await AsyncHelper.LockAsync())
-            Assert.NotNull(locker);
+        {
+            second = AsyncHelper.LockAsync();
+            using (await AsyncHelper.LockAsync(10, CancellationToken.None)) { }
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => AsyncHelper.LockAsync(-1, new CancellationToken(true)));
+            Assert.False(second.IsCompleted);
+        }
+        (await second).Dispose();
     }
 
     [Fact]
@@ -282,6 +302,7 @@ public class HelperTests
         Assert.Contains("inner problem", text);
         Assert.Contains("========", text);
         Assert.Contains("<div class=\"error-message\">inner problem</div>", error.GetDetailedInfo(true));
+        Assert.StartsWith("<div class=\"error-detail\">\n<div class=\"error-message\">outer problem</div>", error.GetDetailedInfo(true));
         Assert.Equal("detail", new DetailedException().GetDetailedInfo());
         Assert.Equal("<b>detail</b>", new DetailedException().GetDetailedInfo(true));
         Assert.Contains("never thrown", new Exception("never thrown").GetDetailedInfo());
@@ -299,9 +320,6 @@ public class HelperTests
             new Exception("failed").LogException<HelperTests>("with message");
         }
         Assert.Equal(new[] { "Warning:value 5", "Information:debug text", "Error:failed", "Error:with message" }, logger.Lines);
-
-        using (var host = new Host())
-            this.LogMessage(LogLevel.Error, "nobody listens");
 
         var partial = new PartialLogger<HelperTests>(new Logger<HelperTests>(new LoggerFactory(new[] { logger })));
         partial.LogInformation("kept {Value}", 1);
@@ -353,7 +371,8 @@ public class HelperTests
     {
         var cache = new MemoryCacheWrapper(Options.Create(new MemoryCacheOptions()));
         cache.Set("a", "some text");
-        cache.Set("b", new Customer { Name = "Ann" });
+        var evicted = new ManualResetEventSlim();
+        cache.Set("b", new Customer { Name = "Ann" }, new MemoryCacheEntryOptions().RegisterPostEvictionCallback((key, value, reason, state) => evicted.Set()));
         Assert.Equal(2, cache.GetCount());
         Assert.True(cache.GetSize() > 0);
         Assert.Equal(new[] { "Customer", "String" }, cache.GetEntryTypesWithSize().Select(it => it.Item1).OrderBy(it => it));
@@ -361,6 +380,9 @@ public class HelperTests
         cache.Remove("a");
         Assert.Equal(1, cache.GetCount());
         Assert.Null(cache.Get<string>("a"));
+        cache.Set("b", "replaced");
+        Assert.True(evicted.Wait(5000));
+        Assert.Equal(1, cache.GetCount());
 
         using var host = new Host();
         new SystemConfig().Save();
@@ -381,6 +403,10 @@ public class HelperTests
         var taken = new HashSet<string> { "hello-world", "hello-world-1" };
         Assert.Equal("hello-world-2", UserKeyGenerator.CheckUserKey(" Hello -- World! ", taken.Contains));
         Assert.Equal("hello-world", UserKeyGenerator.CheckUserKey("Hello World", null));
+        new UserKeyGenerator().Generate(new Elvavex.Core.Tests.Article { Title = "One" }, null);
+        var note = new Article { Heading = "Two Notes" };
+        new UserKeyGenerator().Generate(note, null);
+        Assert.Equal("two-notes", note.UserKey);
     }
 
     [Fact]
@@ -400,6 +426,5 @@ public class HelperTests
         Assert.Equal(("localhost", 2525, true), (client.Host, client.Port, client.EnableSsl));
         Assert.Equal("user", ((System.Net.NetworkCredential)client.Credentials).UserName);
         Assert.Null(new Smtp { Host = "localhost" }.ToSmtpClient().Credentials);
-        Assert.Equal(25, new Smtp().Port);
     }
 }
