@@ -18,12 +18,12 @@ services.AddTransient<ContentBase, Article>();
 var provider = services.BuildServiceProvider();
 Elvavex.Environment.Current = new ApplicationEnvironment(dataRoot, () => provider);
 
-// J1: services resolve through the environment, keyed ones by their key.
+// Services resolve through the environment, keyed ones by their key.
 var fileService = Elvavex.Environment.GetService<FileService>();
 var builder = Elvavex.Environment.GetService<IRepositoryBuilder>("base");
 Console.WriteLine($"Services: {fileService.GetType().Name}, repository builder for 'base': {builder.GetType().Name}");
 
-// J3: a repository and its schema stored as JSON files under Cms_Data.
+// A repository and its schema stored as JSON files under Cms_Data.
 var repository = new Repository("base").AsActualOrCreate();
 new Schema(repository, "Article", new[]
 {
@@ -32,7 +32,7 @@ new Schema(repository, "Article", new[]
 }).Save();
 Console.WriteLine($"Schema file: {new Schema(repository, "Article").GetFilePath()}");
 
-// J4: a site tree; an HTML block of the parent site is read in the child.
+// A site tree; an HTML block of the parent site is read in the child.
 var mainSite = new Site(null, "main");
 mainSite.Save();
 var czSite = new Site(mainSite, "cz");
@@ -42,13 +42,13 @@ var footer = new HtmlBlock(czSite, "footer").AsActual();
 Console.WriteLine($"Sites: {string.Join(", ", Elvavex.Environment.GetService<ISiteManager>().AllSites().Select(it => it.FullName))}");
 Console.WriteLine($"Footer in {footer.SiteName}: '{footer.Body}' from {footer.OriginalSite}, localized: {footer.IsLocalized}");
 
-// J5: labels per site, found in the parent site when missing.
+// Labels per site, found in the parent site when missing.
 new Label(mainSite, "Greeting", "Hello").Save();
 new Label(czSite, "Greeting", "Ahoj").Save();
 new Label(mainSite, "Bye", "Goodbye").Save();
 Console.WriteLine($"Labels in cz: {new Label(czSite, "Greeting").AsActual().Value}, {new Label(czSite, "Bye").AsActual().Value}");
 
-// J7 and J8: content in the repository database, numbered and put in a category.
+// Content in the repository database, numbered and put in a category.
 using (var ctx = RepositoryDbContext.Create("base"))
 {
     var news = new Article { Title = "News" };

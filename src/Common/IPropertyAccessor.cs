@@ -9,10 +9,7 @@ public interface IPropertyAccessor<T>
 /// </summary>
 public class DescendantPropertyAccessor<TBase, TTarget> : IPropertyAccessor<TTarget>
 {
-    public IPropertyAccessor<TBase> BaseAccessor { get; }
-
     public DescendantPropertyAccessor(IPropertyAccessor<TBase> baseAccessor)
     {
-        BaseAccessor = baseAccessor;
     }
 }

@@ -46,15 +46,15 @@ public abstract class ContentBase : IPersistable, IKeyService<string>
 
     public virtual int Priority => 1;
 
-    public virtual int CompareKey(string compareTo)
+    public int CompareKey(string compareTo)
     {
         // Without a repository only the schema part of the key is compared.
-        var key = string.IsNullOrEmpty(Repository) ? compareTo?.Substring(compareTo.IndexOf('.') + 1) : compareTo;
+        var key = string.IsNullOrEmpty(Repository) ? compareTo.Substring(compareTo.IndexOf('.') + 1) : compareTo;
         var own = string.IsNullOrEmpty(Repository) ? SchemaName : Repository + "." + SchemaName;
         return string.Compare(own, key, StringComparison.Ordinal);
     }
 
-    public virtual void Init(IPersistable dummy)
+    public void Init(IPersistable dummy)
     {
         IsDummy = false;
     }
@@ -62,7 +62,7 @@ public abstract class ContentBase : IPersistable, IKeyService<string>
     /// <summary>
     /// The string properties that hold a file stored for this content (under its FileService url).
     /// </summary>
-    public virtual IEnumerable<Expression<Func<ContentBase, string>>> GetFileProperties()
+    public IEnumerable<Expression<Func<ContentBase, string>>> GetFileProperties()
     {
         var folder = Environment.GetService<FileService>().GetUrl("", this);
         var parameter = Expression.Parameter(typeof(ContentBase));

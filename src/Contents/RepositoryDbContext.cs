@@ -394,9 +394,9 @@ namespace Elvavex.Contents
                 //Sequence numarası verilmemesi durumunda otomatik artan bir numara verilir.
                 if (entity.Sequence.GetValueOrDefault() == 0)
                 {
-                    // Only new entities with Sequence 0 get a number, which is max + 1 over the
-                    // whole table. Two contexts saving at the same time can compute the same
-                    // value.
+                    // Only new entities with an unset Sequence or 0 get a number, which is max + 1
+                    // over the whole table. Two contexts saving at the same time can compute the
+                    // same value.
                     entity.Sequence = this.Set<T>().Select(it => it.Sequence).Max().GetValueOrDefault() + 1;
                 }
             }

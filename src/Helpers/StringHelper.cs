@@ -15,7 +15,7 @@ public static class StringHelper
     /// "my repo!" gives "myrepo", or "my-repo" with "-".
     /// </summary>
     public static string FormatAsClassname(this string src, string separator = "")
-        => string.Join(separator, Regex.Split(src ?? "", @"[^\p{L}\p{Nd}_]+").Where(it => it.Length > 0));
+        => string.Join(separator, Regex.Split(src, @"[^\p{L}\p{Nd}_]+").Where(it => it.Length > 0));
 
     public static string RemoveHtml(this string src) => src == null ? null : Regex.Replace(src, "<[^>]*>", "");
 

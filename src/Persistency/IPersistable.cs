@@ -27,7 +27,7 @@ public interface IPersistableService<T>
 
 public interface IRepositoryPersistable : IPersistable
 {
-    string RepositoryName { get; set; }
+    string RepositoryName { get; }
 }
 
 public interface ISitePersistable : IPersistable

@@ -5,5 +5,5 @@ namespace Elvavex.Services;
 /// </summary>
 public interface ISchemaConfigureService
 {
-    Action<string> OnConfigure { get; set; }
+    Action<string> OnConfigure { get; }
 }

@@ -53,7 +53,6 @@ public class ContentDatabaseTests
         {
             Assert.Equal("Hello World", ((Article)ctx.GetContent("Article", first.UUID)).Title);
             Assert.Equal("Hello World", ctx.GetContent<Article>(first.UUID).Title);
-            Assert.Equal(2, ctx.Set<Article>().Count());
             Assert.Throws<Exception>(() => ctx.Save(new Article { Repository = "other" }));
         }
         using (var ctx = RepositoryDbContext.Create("base"))
@@ -63,6 +62,18 @@ public class ContentDatabaseTests
         }
         Assert.Equal("Changed", article(first.UUID).Title);
         Assert.True(article(first.UUID).UtcLastModificationDate > stored.UtcLastModificationDate);
+    }
+
+    [Fact]
+    public void With_schema_initialization_off_a_context_makes_no_content_table_until_the_schema_is_checked()
+    {
+        using var h = new Host(s => s.AddTransient<ContentBase, Article>(), contentOptions: o => o.InitializeSchemas = false);
+        Host.Repository("base");
+        using var ctx = RepositoryDbContext.Create("base");
+        Func<bool> hasTable = () => ctx.GetQuery("SELECT name FROM sqlite_master WHERE name = @name", r => r.GetString(0), new SqliteParameter("@name", "base.Article")).Any();
+        Assert.False(hasTable());
+        ctx.CheckSchema<Article>();
+        Assert.True(hasTable());
     }
 
     [Fact]

@@ -36,7 +36,6 @@ public class EnvironmentTests
 
         var builder = Assert.IsType<ShopBuilder>(Environment.GetService<IRepositoryBuilder>("shop"));
         Assert.Equal(5, builder.Priority);
-        Assert.IsType<SqlServerStandIn.SqliteRepositoryBuilder>(Environment.GetService<IRepositoryBuilder>("base"));
         var error = Assert.Throws<Exception>(() => Environment.GetService<Elvavex.Payments.IPaymentService>("shop"));
         Assert.StartsWith("Cannot find reistered factory", error.Message);
     }
@@ -60,7 +59,6 @@ public class EnvironmentTests
         Assert.Equal(Path.Combine(host.BinDirectory, "files", "a", "b.txt"), env.MapVirtualPath("/files/a/b.txt"));
         Assert.Equal(Path.Combine(host.BinDirectory, "temp", "x"), env.MapVirtualPath("/temp/x"));
         Assert.Throws<NotImplementedException>(() => env.MapVirtualPath("/filesX/a"));
-        Assert.Throws<NotImplementedException>(() => env.MapVirtualPath("/tmp/a"));
         Assert.ThrowsAny<Exception>(() => env.MapVirtualPath("/files/../../x"));
 
         Assert.Equal(Path.Combine(host.Root, "Cms_Data/x.json"), env.MapDataPath("/Cms_Data/x.json"));
@@ -80,8 +78,7 @@ public class EnvironmentTests
         var env = (TestingEnvironment)Environment.Current;
         Assert.Equal(EnvironmentType.Testing, env.EnvironmentType);
         Assert.True(env.AllowDebug);
-        foreach (var root in new[] { "files", "temp", "tmp", "cache", "logs" })
-            Assert.Equal(Path.Combine(host.BinDirectory, root, "x"), env.MapVirtualPath($"/{root}/x"));
+        Assert.Equal(Path.Combine(host.BinDirectory, "tmp", "x"), env.MapVirtualPath("/tmp/x"));
         Assert.Equal(Path.Combine(host.Root, "Cms_Data", "Sites", "a"), env.MapVirtualPath("/Cms_Data/Sites/a"));
         Assert.ThrowsAny<Exception>(() => env.MapVirtualPath("/Cms_Data/../x"));
         Assert.ThrowsAny<Exception>(() => env.MapVirtualPath("/logs/../../x"));

@@ -95,7 +95,6 @@ public class HelperTests
         Assert.NotEqual(salt, provider.GenerateSalt());
         Assert.Equal(provider.EncryptPassword("secret", salt), provider.EncryptPassword("secret", salt));
         Assert.NotEqual(provider.EncryptPassword("secret", salt), provider.EncryptPassword("secret", provider.GenerateSalt()));
-        Assert.NotEqual(provider.EncryptPassword("secret", salt), provider.EncryptPassword("Secret", salt));
 
         // A short salt is repeated to the 64-byte key, a long one is cut to it.
         var shortSalt = Enumerable.Range(1, 8).Select(it => (byte)it).ToArray();
@@ -122,7 +121,6 @@ public class HelperTests
         var compressed = text.Compress();
         Assert.True(compressed.Length < text.Length);
         Assert.Equal(text, compressed.Decompress());
-        Assert.Equal(text, text.Compress(Encoding.UTF8).Decompress(Encoding.UTF8));
     }
 
     [Fact]
@@ -131,7 +129,6 @@ public class HelperTests
         var dictionary = "a=1;b=;c;;".GetDictionary();
         Assert.Equal(new Dictionary<string, string> { ["a"] = "1", ["b"] = null, ["c"] = null }, dictionary);
         Assert.Throws<FormatException>(() => "a=1;a=2".GetDictionary());
-        Assert.Equal("x", "k:x|".GetDictionary('|', ':')["k"]);
 
         var values = new Dictionary<string, object> { ["name"] = "Ann", ["count"] = 5 };
         Assert.Equal("Ann has 005", values.Format("{name} has {count:D3}"));

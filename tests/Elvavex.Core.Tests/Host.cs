@@ -22,7 +22,7 @@ public sealed class Host : IDisposable
     public string BinDirectory { get; }
     public ServiceProvider Provider { get; }
 
-    public Host(Action<IServiceCollection> register = null, bool testing = false)
+    public Host(Action<IServiceCollection> register = null, bool testing = false, Action<ContentServiceOptions> contentOptions = null)
     {
         ClearStaticCaches();
         Root = Path.Combine(Path.GetTempPath(), "elvavex-" + Guid.NewGuid().ToString("N"));
@@ -31,7 +31,7 @@ public sealed class Host : IDisposable
         Directory.CreateDirectory(BinDirectory);
 
         var services = new ServiceCollection();
-        services.AddElvavexCore();
+        services.AddElvavexCore(contentOptions);
         services.AddSqlServerStandIn();
         register?.Invoke(services);
         Provider = services.BuildServiceProvider();
