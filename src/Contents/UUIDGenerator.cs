@@ -44,7 +44,7 @@ public class UUIDGenerator
         {
             if (i == 12)
             {
-                tranche = ((trancheLow & 1) << 4) & trancheHigh;
+                tranche = ((trancheLow & 1) << 4) | tranche;
             }
             else if (i == 13)
             {

@@ -117,13 +117,12 @@ public static class IOHelper
         }
     }
 
-    /// <summary>
-    /// Always yields an empty sequence.
-    /// </summary>
     [Obsolete("Use Directory. GetFiles with recursion options")]
     public static IEnumerable<string> GetAllFiles(string path, string searchPattern = "*.*", bool returnRelativePath = false)
     {
-        yield break;
+        var fullPath = Path.GetFullPath(path);
+        foreach (var file in Directory.EnumerateFiles(fullPath, searchPattern, SearchOption.AllDirectories))
+            yield return returnRelativePath ? Path.GetRelativePath(fullPath, file) : file;
     }
 
     /// <summary>

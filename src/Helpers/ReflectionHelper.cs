@@ -102,7 +102,7 @@ namespace Elvavex.Helpers
                 }
                 catch (ReflectionTypeLoadException ex)
                 {
-                    string err = $"Error loading type '${its}':\n\n";
+                    string err = $"Error loading type '{its}':\n\n";
                     foreach (var le in ex.LoaderExceptions)
                     {
                         err += "  LoaderException: " + le.Message + " " + le.StackTrace + "\n\n";
@@ -112,7 +112,7 @@ namespace Elvavex.Helpers
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception($"Error loading type '${its}':\n\n", ex);
+                    throw new Exception($"Error loading type '{its}':\n\n", ex);
                 }
             }
             

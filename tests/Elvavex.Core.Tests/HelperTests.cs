@@ -239,6 +239,10 @@ public class HelperTests
             Assert.True(IOHelper.FileExists(Path.Combine(target, "sub", "b.txt")));
             Assert.False(IOHelper.FileExists(Path.Combine(target, ".secret")));
             Assert.False(Directory.Exists(Path.Combine(target, ".hidden")));
+#pragma warning disable CS0618
+            Assert.Equal(new[] { "a.txt", Path.Combine("sub", "b.txt") }, IOHelper.GetAllFiles(target, "*.txt", true).Order());
+            Assert.Equal(new[] { Path.Combine(target, "a.txt"), Path.Combine(target, "sub", "b.txt") }, IOHelper.GetAllFiles(target, "*.txt").Order());
+#pragma warning restore CS0618
 
             using var stream = new MemoryStream(Encoding.ASCII.GetBytes("123456789"));
             stream.Position = 5;
@@ -396,6 +400,8 @@ public class HelperTests
         var ids = Enumerable.Range(0, 200).Select(it => generator.GetBase32UniqueId(16)).ToList();
         Assert.All(ids, it => Assert.Matches("^[2-9A-HJ-NP-Z]{16}$", it));
         Assert.Equal(ids.Count, ids.Distinct().Count());
+        var basis = Enumerable.Range(0x10, 16).Select(it => (byte)it).ToArray();
+        Assert.Equal("2M4AAK27SQ4NC3Q8JT52HKW9AW", generator.GetBase32UniqueId(basis, 26));
 
         var taken = new HashSet<string> { "hello-world", "hello-world-1" };
         Assert.Equal("hello-world-2", UserKeyGenerator.CheckUserKey(" Hello -- World! ", taken.Contains));
