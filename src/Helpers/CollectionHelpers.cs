@@ -355,7 +355,7 @@ public static class CollectionHelpers
 
         public int GetHashCode(T obj)
         {
-            return identitySelector.Invoke(obj).GetHashCode();
+            return identitySelector.Invoke(obj)?.GetHashCode() ?? 0;
         }
     }
 

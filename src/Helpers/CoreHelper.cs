@@ -52,5 +52,5 @@ public static class CoreHelper
     /// This matches a leading run of whitespace, "~", "/" or "\" followed by CMS_Data and any
     /// separators, case-insensitively. For example, " ~/cms_data/x" matches up to "x".
     /// </summary>
-    public static Regex TrimPathStart = new Regex(@"[\s~/\\]*CMS_Data[/\\]*", RegexOptions.IgnoreCase);
+    public static Regex TrimPathStart = new Regex(@"^[\s~/\\]*CMS_Data[/\\]*", RegexOptions.IgnoreCase);
 }

@@ -15,7 +15,7 @@ public static class ExceptionHelpers
 
         var builder = new StringBuilder();
         builder.Append(html ? "<div class=\"error-detail\">\n" : "");
-        builder.AppendLine(html ? "<div class=\"error-message\">" + exception.Message + "</div>" : exception.Message);
+        builder.AppendLine(html ? "<div class=\"error-message\">" + System.Net.WebUtility.HtmlEncode(exception.Message) + "</div>" : exception.Message);
         builder.AppendLine(html ? "<hr />" : "--------------------------------------------------------");
         builder.Append(html ? "<div class=\"error-stack\">\n" : "");
 
@@ -27,7 +27,7 @@ public static class ExceptionHelpers
             if (ex != exception)
             {
                 builder.AppendLine(html ? "<hr />" : "========================================================");
-                builder.AppendLine(html ? "<div class=\"error-message\">" + ex.Message + "</div>" : ex.Message);
+                builder.AppendLine(html ? "<div class=\"error-message\">" + System.Net.WebUtility.HtmlEncode(ex.Message) + "</div>" : ex.Message);
                 builder.AppendLine(html ? "<hr />" : "--------------------------------------------------------");
             }
             builder.AppendLine(stackTrace);

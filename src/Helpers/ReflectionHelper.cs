@@ -40,8 +40,8 @@ namespace Elvavex.Helpers
             {
                 // Cache lookup uses the full input string, including any generic argument list,
                 // because typeName is trimmed below and the original is kept in its as the key.
-                // The withCache flag never disables this lookup.
-                if (foundTypes.ContainsKey(typeName))
+                // The withCache flag set to false skips this lookup.
+                if (withCache && foundTypes.ContainsKey(typeName))
                     return foundTypes[typeName];
 
                 try
@@ -50,8 +50,8 @@ namespace Elvavex.Helpers
                     List<Type> genericTypes = new List<Type>();
 
                     // Only names like "List[Int32,String]" are split: everything after the first
-                    // '[' up to the last ']' is split on commas. Nested generic arguments that
-                    // contain commas are split as well, so each piece is resolved on its own.
+                    // '[' up to the last ']' is split on the commas outside nested brackets, so a
+                    // nested generic argument is resolved as a whole.
                     var g = typeName.IndexOf("[");
                     if (g > 0)
                     {
@@ -60,8 +60,9 @@ namespace Elvavex.Helpers
                         typeName = typeName.Substring(0, g);
 
 
-                        foreach (var t in genericArgument.Split(',', StringSplitOptions.RemoveEmptyEntries))
-                            genericTypes.Add(FindType(t, withCache));
+                        foreach (var t in System.Text.RegularExpressions.Regex.Split(genericArgument, @",(?=(?:[^\[\]]|\[(?<d>)|\](?<-d>))*$(?(d)(?!)))"))
+                            if (t.Length > 0)
+                                genericTypes.Add(FindType(t, withCache));
                     }
 
                     Type found = Type.GetType(typeName);
@@ -93,10 +94,10 @@ namespace Elvavex.Helpers
                     if (genericTypes.Any())
                         found = found.MakeGenericType(genericTypes.ToArray());
 
-                    // Dictionary.Add throws on a duplicate key; this cannot happen because the key
-                    // is checked under the same lock. A null result is cached too, so a type that
-                    // was not found stays unfound for later calls.
-                    foundTypes.Add(its, found);
+                    // Only a found type is cached, so a type from an assembly loaded later is still
+                    // found by a later call.
+                    if (found != null)
+                        foundTypes[its] = found;
                     return found;
 
                 }
@@ -191,9 +192,9 @@ namespace Elvavex.Helpers
             if (!genericTypes.Any()) throw new ArgumentException("Parameter genericType cannot be empty.");
             if (string.IsNullOrEmpty(methodName)) throw new ArgumentNullException("methodName");
             if (type == null) throw new ArgumentNullException("type");
-            // ~BindingFlags.Default sets every flag, so public, non-public, static and instance
-            // methods, including FlattenHierarchy, are all candidates.
-            var methods = type.GetMethods(~BindingFlags.Default).Where(it => it.Name == methodName
+            // ~BindingFlags.DeclaredOnly sets every other flag, so public, non-public, static,
+            // instance and inherited methods, including FlattenHierarchy, are all candidates.
+            var methods = type.GetMethods(~BindingFlags.DeclaredOnly).Where(it => it.Name == methodName
             && it.IsGenericMethod
              && it.GetGenericArguments().Count() == genericTypes.Count()).Select(it => it.MakeGenericMethod(genericTypes)).ToArray();
 
@@ -330,10 +331,10 @@ namespace Elvavex.Helpers
         {
             Type type = value.GetType();
             // For a flags combination or an undefined value ToString gives text that is not a
-            // field name, so GetField returns null.
+            // field name, so GetField returns null and the text itself is returned.
             var fieldInfo = type.GetField(value.ToString());
 
-            var attributes = fieldInfo.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false) as System.ComponentModel.DescriptionAttribute[];
+            var attributes = fieldInfo?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false) as System.ComponentModel.DescriptionAttribute[];
 
             return attributes != null && attributes.Any() ? attributes.First().Description : value.ToString();
         }
@@ -540,7 +541,7 @@ namespace Elvavex.Helpers
                             return JsonSerializer.Deserialize(je.ToString(), to);
                         }
                     default:
-                        return Convert.ChangeType(value, to);
+                        return value.ChangeType(to);
                 }
             }
             return value;
@@ -733,7 +734,7 @@ namespace Elvavex.Helpers
                 if (source.ToString() == "1") return (T)(object)true;
             }
             if ((t == typeof(decimal) || t == typeof(decimal?)) && source is string)
-               return (T)(object)decimal.Parse(source.ToString());
+               return (T)(object)decimal.Parse(source.ToString(), format);
 
             // Converts to the unwrapped t, and falls back to the current thread culture when no
             // format is given, so "1,5" and "1.5" parse differently depending on culture.
@@ -750,8 +751,8 @@ namespace Elvavex.Helpers
 
             foreach (var sourceProperty in properties)
             {
-                //only readble properties
-                if (sourceProperty.GetGetMethod() == null) continue;
+                //only readble properties, indexers need an index to read
+                if (sourceProperty.GetGetMethod() == null || sourceProperty.GetIndexParameters().Length > 0) continue;
 
                 var targetProperty = tt.GetProperty(sourceProperty.Name);
                 if (targetProperty == null || targetProperty.GetSetMethod() == null) continue;
@@ -969,10 +970,10 @@ namespace Elvavex.Helpers
             ReadOnlyCollection<ParameterExpression> _parameters;
             protected override Expression VisitParameter(ParameterExpression node)
             {
-                // With AllTypeReplace every parameter is recreated with the target type, whatever
-                // its original type.
+                // With AllTypeReplace every parameter gets the target type, whatever its original
+                // type; references in the body reuse the instance made for the enclosing lambda.
                 if (typeof(TSource) == typeof(AllTypeReplace))
-                    return Expression.Parameter(typeof(TTarget), node.Name);
+                    return _parameters?.FirstOrDefault(p => p.Name == node.Name) ?? Expression.Parameter(typeof(TTarget), node.Name);
 
                 // Reuses the parameters rebuilt for the enclosing lambda, so body and parameter
                 // list point at the same instances; Expression.Lambda rejects a body whose

@@ -53,7 +53,10 @@ public class TestSize<T>
             if (ut == typeof(nint) || ut == typeof(nuint)) return System.IntPtr.Size;
             if (ut.IsGenericType && ut.GetGenericTypeDefinition() == typeof(ReadOnlyMemory<>)) return 24;
 
-            return Marshal.SizeOf(ut);
+            // Marshal.SizeOf rejects generic and auto-layout structs such as KeyValuePair or
+            // DateTimeOffset; their managed size is used instead.
+            try { return Marshal.SizeOf(ut); }
+            catch (ArgumentException) { return (int)typeof(System.Runtime.CompilerServices.Unsafe).GetMethod("SizeOf").MakeGenericMethod(ut).Invoke(null, null); }
         }
         else
         {
@@ -66,12 +69,12 @@ public class TestSize<T>
             {
                 // Only the first dimension is counted, so multidimensional arrays are
                 // underestimated.
-                s = ((Array)thevalue).GetLength(0) * Marshal.SizeOf(type.GetElementType());
+                s = ((Array)thevalue).GetLength(0) * SizeOfObj(type.GetElementType(), null, gen);
             }
             else if (thevalue is Stream)
             {
                 var by = (thevalue as Stream);
-                s = (int)by.Length;
+                s = by.CanSeek ? by.Length : 0;
             }
             else if (thevalue is System.Collections.IEnumerable)
             {

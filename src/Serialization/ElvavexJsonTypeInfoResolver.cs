@@ -31,6 +31,8 @@ namespace Elvavex.Serialization
 
         public virtual void Init()
         {
+            // The lock keeps a second thread waiting until the first has added the modifiers.
+            lock (this)
             if (!initialized)
             {
                 initialized = true;

@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Text;
 using System.Text.Json;
@@ -30,6 +31,7 @@ public class HelperTests
     {
         public string Name { get; set; }
         public int Age { get; set; }
+        public DayOfWeek Day { get; set; }
         public Address Address { get; set; } = new Address();
         public string Code;
     }
@@ -51,6 +53,13 @@ public class HelperTests
         public string Value { get; set; }
         public Copyable Clone() => new Copyable { Value = Value + " copy" };
     }
+
+    public class Named
+    {
+        public string Describe<T>() => typeof(T).Name;
+    }
+
+    public class DerivedNamed : Named { }
 
     public static class Generic
     {
@@ -153,6 +162,7 @@ public class HelperTests
         Assert.Equal(4, list.Pop());
         Assert.Equal(new[] { 4, 9 }, list);
         Assert.Equal(0, new List<int>().Pop());
+        Assert.Equal(2, new[] { new Customer(), new Customer(), new Customer { Name = "Ann" } }.Distinct(CollectionHelpers.CompareBy<Customer, string>(it => it.Name)).Count());
     }
 
     [Fact]
@@ -166,6 +176,7 @@ public class HelperTests
         object[] two = { "ab", 3 };
         Assert.Equal("ababab", typeof(Generic).InvokeGeneric(null, new[] { typeof(string) }, "Describe", ref two));
         Assert.Throws<Exception>(() => typeof(Generic).InvokeGeneric(null, new[] { typeof(int) }, "Missing"));
+        Assert.Equal("Int32", typeof(DerivedNamed).InvokeGeneric(new DerivedNamed(), new[] { typeof(int) }, "Describe"));
 
         Assert.Equal(5, "5".ChangeType(typeof(int?)));
         Assert.Equal(true, "1".ChangeType(typeof(bool)));
@@ -173,6 +184,8 @@ public class HelperTests
         Assert.Null(ReflectionHelper.ChangeType<int?, object>(null));
         Assert.Equal(3, JsonDocument.Parse("{\"Age\":3}").RootElement.ChangeType<Customer, JsonElement>().Age);
         Assert.Equal(7, JsonDocument.Parse("\"7\"").RootElement.ChangeType<int, JsonElement>());
+        Assert.Equal(1.5m, "1,5".ChangeType<decimal, string>(new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = " " }));
+        Assert.Equal("9", ((DayOfWeek)9).GetEnumDescription());
 
         var customer = new Customer { Name = "Ann", Age = 3, Code = "C1" };
         customer.Address.City = "Brno";
@@ -186,6 +199,8 @@ public class HelperTests
         Assert.ThrowsAny<Exception>(() => customer.GetPropertyValue<string>("Missing"));
         customer.SetPropertyValue("Age", "42");
         Assert.Equal(42, customer.Age);
+        ReflectionHelper.SetProperties(customer, new Dictionary<string, object> { ["Day"] = "Friday" });
+        Assert.Equal(DayOfWeek.Friday, customer.Day);
     }
 
     [Fact]
@@ -206,6 +221,7 @@ public class HelperTests
         Assert.Equal("Eve", ((Expression<Func<Customer, object>>)(it => it.Name)).InvokeMemberExpression<Customer, string>(customer).Compile()());
         Assert.Equal(new[] { "City", "Address" }, city.GetMemberExpressions().Select(it => it.Member.Name));
         Assert.Equal("Eve", typeof(Customer).GetProperty("Name").GetPropertyExpression<Customer>().Compile()(customer));
+        Assert.Equal("Eve", ((LambdaExpression)((Expression<Func<Customer, string>>)(it => it.Name)).ChangeParamType<Customer>()).Compile().DynamicInvoke(customer));
 
         Expression<Func<int, bool>> positive = it => it > 0;
         Expression<Func<int, bool>> even = x => x % 2 == 0;
@@ -307,6 +323,7 @@ public class HelperTests
         Assert.Equal("detail", new DetailedException().GetDetailedInfo());
         Assert.Equal("<b>detail</b>", new DetailedException().GetDetailedInfo(true));
         Assert.Contains("never thrown", new Exception("never thrown").GetDetailedInfo());
+        Assert.Contains("a &lt;b&gt;", new Exception("a <b>").GetDetailedInfo(true));
     }
 
     [Fact]
@@ -365,6 +382,7 @@ public class HelperTests
         DebugHelper.LogChange(this, EventArgs.Empty);
         Assert.Equal(1, events);
         Assert.True(DebugHelper.SizeOfObject(new Customer { Name = new string('x', 1000) }, typeof(Customer)) > DebugHelper.SizeOfObject(new Customer(), typeof(Customer)));
+        Assert.Equal(40, DebugHelper.SizeOfObject(Tuple.Create(new[] { DateTimeOffset.Now }, KeyValuePair.Create(1, 2))));
     }
 
     [Fact]
