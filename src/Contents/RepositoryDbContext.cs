@@ -674,7 +674,7 @@ namespace Elvavex.Contents
             if (!initialized) initialize();
             // A request for a base or alternative content type is redirected to the concrete
             // entity type registered for its schema, through a DescendantDbSet.
-            var init = initializedSchemas.Values.FirstOrDefault(it => it?.AllTypes?.Contains(typeof(TEntity)) ?? false);
+            var init = initializedSchemas.Values.FirstOrDefault(it => it?.RepositoryName == repositoryName && (it.AllTypes?.Contains(typeof(TEntity)) ?? false));
             if (init != null && init.EntityType != typeof(TEntity))
             {
                 return (DbSet<TEntity>)ReflectionHelper.InvokeGeneric(typeof(RepositoryDbContext), this, new Type[] { typeof(TEntity), init.EntityType }, "Set");
@@ -700,7 +700,7 @@ namespace Elvavex.Contents
         {
             // This returns null when no registered schema lists the type. CreateContent then fails
             // in Activator.
-            var init = initializedSchemas.Values.Where(it => it?.AllTypes?.Contains(baseType) ?? false).Select(it => it.EntityType).FirstOrDefault();
+            var init = initializedSchemas.Values.Where(it => it?.RepositoryName == repositoryName && (it.AllTypes?.Contains(baseType) ?? false)).Select(it => it.EntityType).FirstOrDefault();
             return init;
         }
 
@@ -723,8 +723,8 @@ namespace Elvavex.Contents
         public ContentBase GetContent(string schemaName, string uuid)
         {
             if (!initialized) initialize();
-            // The first schema with this name is used, whatever its repository.
-            var initSchema = initializedSchemas.Values.FirstOrDefault(it => it != null && it.SchemaName == schemaName);
+            // The schema with this name in this context's repository is used.
+            var initSchema = initializedSchemas.Values.FirstOrDefault(it => it != null && it.RepositoryName == repositoryName && it.SchemaName == schemaName);
             if (initSchema == null) return null;
             var param = new object[] { uuid };
             return (ContentBase)ReflectionHelper.InvokeGeneric(typeof(RepositoryDbContext), this, new Type[] { initSchema.EntityType }, "GetContent", ref param);
@@ -754,7 +754,8 @@ namespace Elvavex.Contents
 
                 // The last content type in ascending key order becomes the mapped entity type. All
                 // the types are kept so Set can redirect requests for the others.
-                initializedSchemas.SetValue(s.Key, new InitializedSchema { RepositoryName = repositoryName, EntityType = s.Contents.LastOrDefault()?.GetType(), AllTypes = s.Contents.Select(it => it.GetType()).ToArray(), SchemaName = s.Schema.Name, Initialized = false });
+                lock (initializedSchemas)
+                    initializedSchemas.SetValue(s.Key, new InitializedSchema { RepositoryName = repositoryName, EntityType = s.Contents.LastOrDefault()?.GetType(), AllTypes = s.Contents.Select(it => it.GetType()).ToArray(), SchemaName = s.Schema.Name, Initialized = false });
             }
 
             //litepaldeki service sistemine benzeyen registirasyon sistemi.
@@ -792,7 +793,7 @@ namespace Elvavex.Contents
             var categoryEntityType = typeof(ContentCategory);
 
             // A registered custom category builder replaces the default mapping and scripts below.
-            var categorySchBuilder = (IContentBuilder)Environment.GetService(categoryEntityType);
+            var categorySchBuilder = (IContentBuilder)Environment.GetService(typeof(IContentBuilder<>).MakeGenericType(categoryEntityType));
             if (categorySchBuilder != null && categorySchBuilder.GetType() != typeof(DefaultContentBuilder<ContentCategory>))
                 categorySchBuilder.OnModelCreating(this, modelBuilder, repositoryName, categorySchema, repositoryName + "." + categorySchema.Name);
             else
@@ -988,16 +989,24 @@ PRIMARY KEY CLUSTERED
                     command.Transaction = this.Database.CurrentTransaction.GetDbTransaction();
 
                 // This is an iterator, so the connection opens and the reader runs only when the
-                // caller starts enumerating. Results stream one row at a time.
+                // caller starts enumerating. Results stream one row at a time, and the connection
+                // is closed again when the enumeration ends or stops.
                 this.Database.OpenConnection();
-                using (var result = command.ExecuteReader())
+                try
                 {
-                    var entities = new List<T>();
-
-                    while (result.Read())
+                    using (var result = command.ExecuteReader())
                     {
-                        yield return map(result);
+                        var entities = new List<T>();
+
+                        while (result.Read())
+                        {
+                            yield return map(result);
+                        }
                     }
+                }
+                finally
+                {
+                    this.Database.CloseConnection();
                 }
             }
         }

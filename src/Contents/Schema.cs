@@ -68,12 +68,11 @@ namespace Elvavex.Contents
             return base.Equals(obj);
         }
         /// <summary>
-        /// Hash stays reference based, so schemas that compare equal can still hash differently in
-        /// dictionaries and sets.
+        /// Hashes the same members that Equals compares, so equal schemas hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(RepositoryName, StringComparer.CurrentCultureIgnoreCase.GetHashCode(Name ?? ""));
         }
 
         public override string ToString()

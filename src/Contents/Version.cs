@@ -62,15 +62,17 @@ public class FieldsVersionUpgrade : IVersionUpgrade
             }
         }
         first = true;
+        // Columns are dropped by an ALTER TABLE statement of their own.
+        var drop = new StringBuilder();
         foreach (Column col in existingSchema.Columns)
         {
             if (!schema.Columns.Any(it => it.Name == col.Name))
             {
                 if (first)
                 {
-                    sb.Append($" DROP COLUMN [{col.Name}] "); first = false;
+                    drop.Append($"ALTER TABLE [{schema.RepositoryName}.{schema.Name}] DROP COLUMN [{col.Name}] "); first = false;
                 }
-                else sb.Append($", [{col.Name}] ");
+                else drop.Append($", [{col.Name}] ");
             }
         }
         if (sb.Length > alterTablePos)
@@ -78,6 +80,8 @@ public class FieldsVersionUpgrade : IVersionUpgrade
             sb.AppendLine(" ; ");
             h.ExecSql(schema.RepositoryName, new string[] { sb.ToString() }, true);
         }
+        if (drop.Length > 0)
+            h.ExecSql(schema.RepositoryName, new string[] { drop.Append(" ; ").ToString() }, true);
     }
 }
 /// <summary>

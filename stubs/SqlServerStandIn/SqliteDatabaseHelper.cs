@@ -12,7 +12,7 @@ public class SqliteDatabaseHelper : SqlServerDatabaseHelper
 
     static readonly Regex ifNoTable = new Regex(@"^\s*IF OBJECT_ID\(N?'(?:dbo\.)?\[?(.+?)\]?'(?:\s*,\s*N?'U')?\)\s+IS NULL\s+BEGIN(.*)END\s*;?\s*$", Options);
     static readonly Regex ifNoIndex = new Regex(@"^\s*IF NOT EXISTS\s*\(\s*SELECT \* FROM sys\.indexes WHERE name = '(.+?)'.*?\)\s*\)\s*BEGIN(.*)END\s*;?\s*$", Options);
-    static readonly Regex alterTable = new Regex(@"^\s*ALTER TABLE\s+(\[[^\]]+\])\s+ADD(.*?)(?:DROP COLUMN(.*?))?\s*;?\s*$", Options);
+    static readonly Regex alterTable = new Regex(@"^\s*ALTER TABLE\s+(\[[^\]]+\])\s+(?:ADD(.*?)|DROP COLUMN(.*?))\s*;?\s*$", Options);
     // Splits on commas outside parentheses, so decimal(10, 4) stays whole.
     static readonly Regex topLevelComma = new Regex(@",(?![^(]*\))");
 

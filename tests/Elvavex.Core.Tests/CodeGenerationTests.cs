@@ -71,15 +71,15 @@ public class CodeGenerationTests
             var stored = schemas(repository);
             var schemaFile = stored.Single().GetFilePath();
             File.SetLastWriteTime(schemaFile, DateTime.Now.AddMinutes(-1));
-            var first = generator.GenerateAssembly(repository, s => null, null, stored);
+            generator.GenerateAssembly(repository, s => null, null, stored);
             var written = File.GetLastWriteTimeUtc(dll);
 
-            // The cached dll is loaded into a collectible context; a new one from its file.
-            var cached = generator.GenerateAssembly(repository, s => null, null, stored);
-            Assert.False(first.IsCollectible);
-            Assert.True(cached.IsCollectible);
+            // The cached dll is loaded without compiling again and its types are registered.
+            var services = new ServiceCollection();
+            var cached = generator.GenerateAssembly(repository, s => null, services, stored);
+            Assert.False(cached.IsCollectible);
             Assert.Equal(written, File.GetLastWriteTimeUtc(dll));
-            Assert.NotNull(cached.GetTypes().Single(it => it.Name == "GeneratedContext"));
+            Assert.Equal(cached.GetTypes().Single(it => it.Name == "GeneratedContext"), services.Single(it => it.ServiceType == typeof(RepositoryDbContext)).ImplementationType);
 
             File.SetLastWriteTime(schemaFile, DateTime.Now.AddMinutes(1));
             Assert.False(generator.GenerateAssembly(repository, s => null, null, stored).IsCollectible);

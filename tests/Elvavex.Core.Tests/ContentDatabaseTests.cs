@@ -16,6 +16,23 @@ public class ContentDatabaseTests
         public override int Priority => 2;
     }
 
+    public class OtherArticle : Article
+    {
+        public OtherArticle() { Repository = "other"; }
+        public override int Priority => 2;
+    }
+
+    public class CategoryBuilder : IContentBuilder<ContentCategory>
+    {
+        public static bool Used;
+        public bool RunBaseBuilders => true;
+        public void OnModelCreating(RepositoryDbContext context, ModelBuilder modelBuilder, string repositoryName, Schema schema, string key)
+        {
+            Used = true;
+            modelBuilder.Entity<ContentCategory>().ToTable(key).HasKey(it => new { it.UUID, it.CategoryUUID, it.CategoryKey });
+        }
+    }
+
     static Host host(Action<IServiceCollection> register = null) => new Host(s =>
     {
         s.AddTransient<ContentBase, Article>();
@@ -31,7 +48,7 @@ public class ContentDatabaseTests
     [Fact]
     public void Content_saves_and_reads_back_with_system_values()
     {
-        using var h = host();
+        using var h = host(s => s.AddTransient<ContentBase, OtherArticle>());
         Host.Repository("base");
         Article first, second;
         using (var ctx = RepositoryDbContext.Create("base"))
@@ -62,6 +79,15 @@ public class ContentDatabaseTests
         }
         Assert.Equal("Changed", article(first.UUID).Title);
         Assert.True(article(first.UUID).UtcLastModificationDate > stored.UtcLastModificationDate);
+
+        // A schema of the same name in another repository has its own content type.
+        Host.Repository("other");
+        using (var ctx = RepositoryDbContext.Create("other"))
+        {
+            var other = ctx.CreateContent<Article>();
+            ctx.Save(other);
+            Assert.IsType<OtherArticle>(ctx.GetContent("Article", other.UUID));
+        }
     }
 
     [Fact]
@@ -150,6 +176,13 @@ public class ContentDatabaseTests
         ctx.SaveChanges();
         Assert.False(ctx.IsInCategory(first, news));
         Assert.Empty(ctx.WhereCategory(ctx.Set<Article>(), categories));
+
+        // A registered category builder maps the categories in place of the default mapping.
+        using var custom = host(s => s.AddTransient<IContentBuilder<ContentCategory>, CategoryBuilder>());
+        Host.Repository("base");
+        using var customCtx = RepositoryDbContext.Create("base");
+        Assert.NotNull(customCtx.Model.FindEntityType(typeof(ContentCategory)));
+        Assert.True(CategoryBuilder.Used);
     }
 
     [Fact]

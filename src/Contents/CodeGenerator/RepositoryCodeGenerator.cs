@@ -31,6 +31,7 @@ public class RepositoryCodeGenerator
         {
             var path = Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "_DbContext_" + repositoryName + ".dll");
             var fileInfo = new FileInfo(path);
+            var cached = false;
             if (fileInfo.Exists)
             {
                 // The cached dll is reused only if it is newer than every schema file; with no
@@ -41,8 +42,8 @@ public class RepositoryCodeGenerator
                 if (UseFileAssembly && fileInfo.LastWriteTime > lastChangedFile)
                 {
                     // This load only checks that the cached dll holds GeneratedContext in a
-                    // collectible context that is then unloaded. The assembly returned skips type
-                    // registration in services.
+                    // collectible context that is then unloaded; the dll is then loaded and its
+                    // types registered below without compiling it again.
                     var ctx = new AssemblyLoadContext("test_repository", true);
                     using (var stream = new MemoryStream())
                     {
@@ -56,7 +57,7 @@ public class RepositoryCodeGenerator
                             stream.Position = 0;
                             var assembly = ctx.LoadFromStream(stream);
                             assembly.GetTypes().First(it => it.Name == "GeneratedContext");
-                            return assembly;
+                            cached = true;
                         }
                         catch
                         {
@@ -95,6 +96,7 @@ public class RepositoryCodeGenerator
 
             if (UseFileAssembly)
             {
+                if (!cached)
                 using (var file = File.Create(path))
                 {
                     var result = compilation.Emit(file);
@@ -102,9 +104,9 @@ public class RepositoryCodeGenerator
                     file.Flush();
                     file.Close();
                 }
-                // Loads from the default context from a file path, so the file stays in use while
-                // the process runs.
-                var assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
+                // Loads into the default context from the file's bytes, so the file stays free to
+                // be deleted and written again when a schema changes.
+                var assembly = AssemblyLoadContext.Default.LoadFromStream(new MemoryStream(File.ReadAllBytes(path)));
                 string typeName = "Elvavex.Generated.Contents." + repositoryClassName + ".GeneratedContext";
                 var type = assembly.GetType(typeName);
                 if (type == null)
