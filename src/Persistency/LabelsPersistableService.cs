@@ -16,7 +16,7 @@ namespace Elvavex.Persistency
         public string FilePath { get; set; }
         public FileSystemWatcher Watcher { get; private set; }
         public Dictionary<string, Label> Labels { get; private set; }
-        object fileLocker = new object();
+        internal object fileLocker = new object();
 
         public LabelsCache(string filePath)
         {
@@ -112,10 +112,13 @@ namespace Elvavex.Persistency
         /// </summary>
         public void ClearCache()
         {
-            foreach (var lc in labelCache.Values)
-                lc.Dispose();
+            lock (labelCache)
+            {
+                foreach (var lc in labelCache.Values)
+                    lc.Dispose();
 
-            labelCache.Clear();
+                labelCache.Clear();
+            }
         }
 
         /// <summary>
@@ -238,6 +241,7 @@ namespace Elvavex.Persistency
         public void Remove(Label item, bool deleteFiles = true)
         {
             var dictionary = loadDictionary(item);
+            lock (dictionary.fileLocker)
             if (dictionary.Labels.ContainsKey(item.UUID))
             {
                 dictionary.Labels.Remove(item.UUID);
@@ -247,11 +251,15 @@ namespace Elvavex.Persistency
         public void Save(Label item)
         {
             var dictionary = loadDictionary(item);            
-            dictionary.Labels.SetValue(item.UUID, item);
-            // IsLocalized is set after the item is placed but before the write, so the file
-            // records it.
-            item.IsLocalized = !string.IsNullOrEmpty(item.OriginalSite);
-            dictionary.Save();
+            // The file's lock keeps the change and the write together, apart from a reload.
+            lock (dictionary.fileLocker)
+            {
+                dictionary.Labels.SetValue(item.UUID, item);
+                // IsLocalized is set after the item is placed but before the write, so the file
+                // records it.
+                item.IsLocalized = !string.IsNullOrEmpty(item.OriginalSite);
+                dictionary.Save();
+            }
         }
     }
 }

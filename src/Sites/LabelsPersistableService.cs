@@ -19,7 +19,7 @@ namespace Elvavex.Sites
         public void ClearCache()
         {
         }
-        private object fileLocker = new object();
+        private static object fileLocker = new object();
         public LabelsPersistableService(ConfigSerializer serializer, ConfigPaths cfgPath)
         {
             this.relativePath = cfgPath.GetPath(this);
@@ -35,7 +35,7 @@ namespace Elvavex.Sites
             // plain "labels".
             if (!string.IsNullOrEmpty(item.Category)) { dictName = $"{"labels"}_{item.Category}"; }
             var file = string.Format(relativePath, site.GetRelativePath(), dictName);
-            file = file.Replace('/', '\\');
+            file = file.Replace('/', Path.DirectorySeparatorChar);
             file = CoreHelper.TrimPathStart.Replace(file, "");
             return Path.Combine(Environment.Current.CmsDataPhysicalPath, file);
         }
@@ -44,11 +44,12 @@ namespace Elvavex.Sites
         {
             var path = getFilePath(item);
             // Cached dictionaries are shared by path across all instances, and callers mutate them
-            // directly, so Save and Remove change the cached copy before writing it out.
-            var ret = labelCache.GetValue(path, (Dictionary<string, Label>)null);
-            if (ret != null) { return ret; }
+            // directly, so Save and Remove change the cached copy before writing it out. The
+            // static lock guards the shared cache for every instance.
             lock (fileLocker)
             {
+                var ret = labelCache.GetValue(path, (Dictionary<string, Label>)null);
+                if (ret != null) { return ret; }
                 // A missing file yields a fresh empty dictionary that is not cached, so changes to
                 // it persist only when it is saved.
                 if (!File.Exists(path)) { return new Dictionary<string, Label>(); }
@@ -101,14 +102,15 @@ namespace Elvavex.Sites
                     // Lookup recurses up the parent chain and stops at a site whose Parent is
                     // null; the parent label is built from the parent site, so its file path comes
                     // from that site.
-                    pl = Get(pl);
+                    pl = Get(pl)?.Clone<Label>();
                     if (pl != null)
                     {
                         // Keep the first site that actually held the label, so a label found
                         // several levels up still points at where it lives.
                         if (string.IsNullOrEmpty(pl.OriginalSite)) { pl.OriginalSite = pl.SiteName; }
-                        // The returned label is renamed to the requesting site and flagged as not
-                        // localized, so saving it later writes it into this site's file.
+                        // The returned copy is renamed to the requesting site and flagged as not
+                        // localized, so saving it later writes it into this site's file; the
+                        // parent's cached label stays as it is.
                         pl.SiteName = site.FullName;
                         pl.IsLocalized = false;
                         return pl;
@@ -138,7 +140,7 @@ namespace Elvavex.Sites
             dict.SetValue(item.UUID, item);
             // A label counts as localized only when it has no OriginalSite, meaning it is being
             // stored in the site it came from.
-            item.IsLocalized = !string.IsNullOrEmpty(item.OriginalSite);
+            item.IsLocalized = string.IsNullOrEmpty(item.OriginalSite);
             saveDictionary(dict, item);
         }
     }

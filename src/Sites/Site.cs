@@ -164,7 +164,7 @@ public partial class Site : SitePersistableWithParent<Site>
             var _customFields = customFields;
             if (_customFields == null)
             {
-                return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                return customFields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             }
 
             return _customFields;

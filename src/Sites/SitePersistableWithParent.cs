@@ -74,12 +74,14 @@ public abstract class SitePersistableWithParent<T> : SitePersistableBase, ISiteP
         set
         {
             this._parent = value;
+            // The old full name would rebuild the old parent, so only the own id is kept first.
+            this.FullName = this.UUID;
             this.FullName = this.CombineFullName(this.GetRelativePaths().ToArray());
         }
     }
 
 
-    ISitePersistableWithParent ISitePersistableWithParent.Parent { get => (ISitePersistableWithParent)this._parent; set => this.Parent = (T)value; }
+    ISitePersistableWithParent ISitePersistableWithParent.Parent { get => (ISitePersistableWithParent)this.Parent; set => this.Parent = (T)value; }
 
     public static bool operator == (SitePersistableWithParent<T> obj1, SitePersistableWithParent<T> obj2)
     {
@@ -103,11 +105,11 @@ public abstract class SitePersistableWithParent<T> : SitePersistableBase, ISiteP
 
     public override bool Equals(object obj)
     {
-        if (!(obj is Site))
+        if (!(obj is SitePersistableWithParent<T>))
         {
             return false;
         }
-        var objToComp = (Site)obj;
+        var objToComp = (SitePersistableWithParent<T>)obj;
         if (StringHelper.EqualsOrNullEmpty(this.FullName, objToComp.FullName, StringComparison.CurrentCultureIgnoreCase))
         {
             return true;
@@ -118,7 +120,7 @@ public abstract class SitePersistableWithParent<T> : SitePersistableBase, ISiteP
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.FullName ?? "");
     }
 
     public override string ToString()
@@ -188,7 +190,7 @@ public abstract class SitePersistableWithParent<T> : SitePersistableBase, ISiteP
         this.IsDummy = false;
         if (((T)dummy).Parent != null) this.Parent = ((T)dummy).Parent;
         if (string.IsNullOrEmpty(this.FullName))
-            this.FullName = this.Parent == null ? this.UUID : this.Parent.FullName + "~" + this.UUID;
+            this.FullName = this.Parent == null ? this.UUID : this.Parent.FullName + PathDelimiter + this.UUID;
     }
 
 

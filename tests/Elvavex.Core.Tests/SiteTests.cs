@@ -7,6 +7,11 @@ namespace Elvavex.Core.Tests;
 
 public class SiteTests
 {
+    class LabelPaths : ConfigPaths
+    {
+        public override string GetPath(object service) => "{0}/Labels/{1}.json";
+    }
+
     static (Site main, Site cz) sites()
     {
         var main = new Site(null, "main") { DisplayName = "Main" };
@@ -36,8 +41,11 @@ public class SiteTests
         var actual = new Site("main~cz~x").AsActual();
         Assert.Equal("main~cz", actual.Parent.FullName);
         Assert.Equal("Sites/main/Sites/cz/Sites/x", actual.GetRelativePath());
+        Assert.Contains(new Site("MAIN~cz"), new HashSet<Site> { actual.Parent });
         Assert.Equal("Main", actual.GetRootSite().DisplayName);
         Assert.Null(new Site("main").AsActual().GetRootSite());
+        var detached = new Site("main~cz~x") { Parent = null };
+        Assert.Equal("x", detached.FullName);
     }
 
     [Fact]
@@ -97,6 +105,14 @@ public class SiteTests
         Assert.Null(new Label(cz, "Home").AsActual());
         Assert.Throws<Exception>(() => new Label(cz, "Missing").AsActual(true));
         Assert.Equal(new[] { "Contact", "Home" }, PersistableHelper.GetService<Label>().All(new Label(main, "*") { Category = "Menu" }).Select(it => it.Name).OrderBy(it => it));
+
+        // The service of the other version reads the same files.
+        var labels = new Elvavex.Sites.LabelsPersistableService(new ConfigSerializer(), new LabelPaths());
+        Assert.Equal("main~cz", labels.Get(new Label(cz, "Contact") { Category = "Menu" }).SiteName);
+        Assert.Null(labels.Get(new Label(main, "Contact") { Category = "Menu" }).OriginalSite);
+        var created = new Label(main, "Menu", "Created", "Created");
+        labels.Save(created);
+        Assert.True(created.IsLocalized && File.ReadAllText(file).Contains("Created"));
     }
 
     [Fact]
