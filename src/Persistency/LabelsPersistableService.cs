@@ -49,7 +49,8 @@ namespace Elvavex.Persistency
                     var serializer = Environment.GetService<Config.ConfigSerializer>(null, false);
                     int attemps = 0;
                     // Up to 10 attempts, 200 ms apart, about 2 seconds in total, for a file still
-                    // locked by its writer. Non-IO errors are not caught. If every attempt fails,
+                    // locked by its writer, or emptied by a writer that has not written it yet where
+                    // files are not locked. Non-IO errors are not caught. If every attempt fails,
                     // the old Labels stay in place.
                     while (attemps < 10)
                     {
@@ -57,6 +58,7 @@ namespace Elvavex.Persistency
                         {
                             using (FileStream fs = File.OpenRead(FilePath))
                             {
+                                if (fs.Length == 0) throw new IOException($"'{FilePath}' is being written.");
                                 this.Labels = serializer.DeserializeStream<Dictionary<string, Label>>(fs, (ex) => $"Error deserialize Labels from '{FilePath}': {ex.Message}");
                             }
                             break;
