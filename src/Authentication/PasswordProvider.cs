@@ -14,32 +14,30 @@ public class PasswordProvider : IPasswordProvider
     public virtual string EncryptPassword(string pass, string salt)
     {
         byte[] bytes = Encoding.Unicode.GetBytes(pass);
-        byte[] array = Convert.FromBase64String(salt);
-        byte[] inArray = null;
+        byte[] saltBytes = Convert.FromBase64String(salt);
         KeyedHashAlgorithm keyedHashAlgorithm = new HMACSHA1();
         keyedHashAlgorithm.Key = new byte[64];
-        if (keyedHashAlgorithm.Key.Length == array.Length)
+        if (keyedHashAlgorithm.Key.Length == saltBytes.Length)
         {
-            keyedHashAlgorithm.Key = array;
+            keyedHashAlgorithm.Key = saltBytes;
         }
-        else if (keyedHashAlgorithm.Key.Length < array.Length)
+        else if (keyedHashAlgorithm.Key.Length < saltBytes.Length)
         {
-            byte[] array2 = new byte[keyedHashAlgorithm.Key.Length];
-            Buffer.BlockCopy(array, 0, array2, 0, array2.Length);
-            keyedHashAlgorithm.Key = array2;
+            byte[] truncatedKey = new byte[keyedHashAlgorithm.Key.Length];
+            Buffer.BlockCopy(saltBytes, 0, truncatedKey, 0, truncatedKey.Length);
+            keyedHashAlgorithm.Key = truncatedKey;
         }
         else
         {
-            int num;
-            byte[] array3 = new byte[keyedHashAlgorithm.Key.Length];
-            for (int i = 0; i < array3.Length; i += num)
+            int count;
+            byte[] repeatedKey = new byte[keyedHashAlgorithm.Key.Length];
+            for (int i = 0; i < repeatedKey.Length; i += count)
             {
-                num = Math.Min(array.Length, array3.Length - i);
-                Buffer.BlockCopy(array, 0, array3, i, num);
+                count = Math.Min(saltBytes.Length, repeatedKey.Length - i);
+                Buffer.BlockCopy(saltBytes, 0, repeatedKey, i, count);
             }
-            keyedHashAlgorithm.Key = array3;
+            keyedHashAlgorithm.Key = repeatedKey;
         }
-        inArray = keyedHashAlgorithm.ComputeHash(bytes);
-        return Convert.ToBase64String(inArray);
+        return Convert.ToBase64String(keyedHashAlgorithm.ComputeHash(bytes));
     }
 }

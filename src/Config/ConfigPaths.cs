@@ -46,7 +46,7 @@ public class ConfigPaths
             case FilePersistableServiceBase<Schema> filePersistentServ: return "Contents/{0}/Schemas/{1}.json";
             case FilePersistableServiceBase<Site> filePersistentServ: return "{0}/site.json";
             case FilePersistableServiceBase<HtmlBlock> filePersistentServ: return "{0}/HtmlBlocks/{1}.json";
-            case Elvavex.Persistency.LabelsPersistableService labelsSerice: return "{0}/Labels/{1}.json";
+            case Elvavex.Persistency.LabelsPersistableService labelsService: return "{0}/Labels/{1}.json";
             
         }
         Type type = service.GetType();

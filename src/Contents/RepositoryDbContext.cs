@@ -151,10 +151,10 @@ namespace Elvavex.Contents
                 // Hazır inşa edilmiş Repository context i var mı?
                 lock (RepositoryDbContext.contexts)
                 {
-                    var context_Type = contexts.GetValue(repositoryName, null);
+                    var contextType = contexts.GetValue(repositoryName, null);
 
 
-                    if (context_Type == null)
+                    if (contextType == null)
                     {
                         //RepostioryContext Classı jenerete edilip kaydedilir.
                         var generator = new RepositoryCodeGenerator();
@@ -162,11 +162,11 @@ namespace Elvavex.Contents
                         // contexts, so it happens only once per repository for the life of the
                         // process.
                         var assembly = generator.GenerateAssembly(repositoryName, s => null, null);
-                        context_Type = assembly.GetTypes().First(it => it.Name == "GeneratedContext");
-                        contexts.Add(repositoryName, context_Type);
+                        contextType = assembly.GetTypes().First(it => it.Name == "GeneratedContext");
+                        contexts.Add(repositoryName, contextType);
                     }
 
-                    context = (RepositoryDbContext)Activator.CreateInstance(context_Type);
+                    context = (RepositoryDbContext)Activator.CreateInstance(contextType);
                     var ctx = context;
                     // The parameterless constructor does not fill in contentOptions, so it is set
                     // here.
@@ -817,16 +817,16 @@ namespace Elvavex.Contents
                     .Ignore(it => it.UserKey)
                     .HasIndex(it => new { it.CategoryUUID, it.CategoryKey }).IncludeProperties(it => it.UUID).HasFilter(null).HasDatabaseName("IDX_" + repositoryName + "_ContentCategory_Category");
 
-                var content2db = Environment.GetService<IDatabaseHelper>();
+                var databaseHelper = Environment.GetService<IDatabaseHelper>();
 
-                content2db.AddScriptItem(categorySchema, new SqlScriptItem { Name = $"IDX_ContentCategory_Category", ForCreate = true, CheckIfObjectExits = false, Sql = $@"
+                databaseHelper.AddScriptItem(categorySchema, new SqlScriptItem { Name = $"IDX_ContentCategory_Category", ForCreate = true, CheckIfObjectExits = false, Sql = $@"
 IF NOT EXISTS(SELECT * FROM sys.indexes WHERE name = '{{0}}.IDX_ContentCategory_Category' AND object_id = OBJECT_ID('[dbo].[{{0}}.__ContentCategory]'))
 BEGIN
     CREATE NONCLUSTERED INDEX [{{0}}.IDX_ContentCategory_Category] ON [dbo].[{{0}}.__ContentCategory] ([CategoryUUID], [CategoryKey]) INCLUDE([UUID])
 END;" });
                 // Order -100 puts the table creation ahead of the index script. "{0}" is filled in
                 // with the repository name.
-                content2db.AddScriptItem(categorySchema, new SqlScriptItem { Name = ContentCategorySchemaName, ForCreate = true, CheckIfObjectExits = true, Order = -100, Sql = $@"
+                databaseHelper.AddScriptItem(categorySchema, new SqlScriptItem { Name = ContentCategorySchemaName, ForCreate = true, CheckIfObjectExits = true, Order = -100, Sql = $@"
 CREATE TABLE [dbo].[{{0}}.__ContentCategory](
 	[UUID] [nvarchar](36) NOT NULL,
 	[UserId] [nvarchar](36) NULL,

@@ -92,12 +92,12 @@ public static class CollectionHelpers
         if (!dict.Contains(key))
             return nullValue;
 
-        object tt = dict[key];
+        object value = dict[key];
         // A value that already has the target type is returned as is, skipping conversion.
-        if (tt is TValue)
-            return (TValue) tt;
+        if (value is TValue)
+            return (TValue) value;
 
-        return ReflectionHelper.ChangeType<TValue, object>(tt);
+        return ReflectionHelper.ChangeType<TValue, object>(value);
     }
 
     /// <summary>
@@ -231,14 +231,14 @@ public static class CollectionHelpers
         if (keys == null)
             throw new Exception(string.Format("Type '{0}' is not suported for values update.", values.GetType().FullName));
 
-        for (int b = 0; b < keys.Count(); b++)
+        for (int i = 0; i < keys.Count(); i++)
         {
             // Null values are skipped, so they never clear an existing entry. Other values
             // overwrite it.
-            string val = vals[b];
+            string val = vals[i];
             if (val == null)
                 continue;
-            valueCollection[keys[b]] = val;
+            valueCollection[keys[i]] = val;
         }
     }
 

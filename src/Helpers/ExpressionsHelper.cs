@@ -40,8 +40,8 @@ public static class ExpressionsHelper
         // object> selector.
         var xParameter = Expression.Parameter(typeof(T));
         var xId = Expression.Property(xParameter, propertyInfo);
-        var convert1 = Expression.Convert(xId, typeof(object));
-        return Expression.Lambda<Func<T, object>>(convert1, new ParameterExpression[] { xParameter });
+        var convert = Expression.Convert(xId, typeof(object));
+        return Expression.Lambda<Func<T, object>>(convert, new ParameterExpression[] { xParameter });
     }
 
     /// <summary>

@@ -33,14 +33,14 @@ namespace Elvavex.Helpers
         private static Dictionary<string, Type> foundTypes = new Dictionary<string, Type>();
         public static Type FindType(string typeName, bool withCache = true)
         {
-            var its=typeName;
+            var originalTypeName = typeName;
             // The lock covers both lookup and the recursive resolve; recursion for generic
             // arguments re-enters the same lock on the same thread, which Monitor allows.
             lock (foundTypes)
             {
                 // Cache lookup uses the full input string, including any generic argument list,
-                // because typeName is trimmed below and the original is kept in its as the key.
-                // The withCache flag set to false skips this lookup.
+                // because typeName is trimmed below and the original is kept in originalTypeName as
+                // the key. The withCache flag set to false skips this lookup.
                 if (withCache && foundTypes.ContainsKey(typeName))
                     return foundTypes[typeName];
 
@@ -97,13 +97,13 @@ namespace Elvavex.Helpers
                     // Only a found type is cached, so a type from an assembly loaded later is still
                     // found by a later call.
                     if (found != null)
-                        foundTypes[its] = found;
+                        foundTypes[originalTypeName] = found;
                     return found;
 
                 }
                 catch (ReflectionTypeLoadException ex)
                 {
-                    string err = $"Error loading type '{its}':\n\n";
+                    string err = $"Error loading type '{originalTypeName}':\n\n";
                     foreach (var le in ex.LoaderExceptions)
                     {
                         err += "  LoaderException: " + le.Message + " " + le.StackTrace + "\n\n";
@@ -113,7 +113,7 @@ namespace Elvavex.Helpers
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception($"Error loading type '{its}':\n\n", ex);
+                    throw new Exception($"Error loading type '{originalTypeName}':\n\n", ex);
                 }
             }
             
@@ -139,16 +139,16 @@ namespace Elvavex.Helpers
         /// <returns></returns>
         public static List<Type> GetDerivedTypes(this Type type)
         {           
-            Assembly[] Assemblies = AppDomain.CurrentDomain.GetAssemblies();
+            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
 
             List<Type> types = new List<Type>();
-            foreach (Assembly current_Assembly in Assemblies)
+            foreach (Assembly assembly in assemblies)
             {
                 try
                 {
                     // Excludes the type itself but includes interfaces and abstract types that
                     // derive from it.
-                    var availableTypes = current_Assembly.GetTypes().Where(t => t != type && type.IsAssignableFrom(t));
+                    var availableTypes = assembly.GetTypes().Where(t => t != type && type.IsAssignableFrom(t));
                     types.AddRange(availableTypes);
                 }
                 catch (ReflectionTypeLoadException ex)
@@ -221,16 +221,16 @@ namespace Elvavex.Helpers
                 if (methods.Count() > 1)
                 {
                     //try to match the method that has the same parameter types
-                    for (var i2 = 0; i2 < methodParameters.Length; i2++)
+                    for (var i = 0; i < methodParameters.Length; i++)
                     {
-                        if (parameters[i2] == null)
+                        if (parameters[i] == null)
                             continue;
-                        var type1 = methodParameters[i2].ParameterType;
-                        var type2 = parameters[i2].GetType();
+                        var parameterType = methodParameters[i].ParameterType;
+                        var argumentType = parameters[i].GetType();
 
-                        if (type1.IsInstanceOfType(parameters[i2]))
+                        if (parameterType.IsInstanceOfType(parameters[i]))
                             continue;
-                        if (type1.IsAssignableFrom(type2))
+                        if (parameterType.IsAssignableFrom(argumentType))
                             continue;
                         valid = false;
                         break;

@@ -37,9 +37,8 @@ public class TestSize<T>
         return fields.Select(it => System.IntPtr.Size + SizeOfObj(it.FieldType, it.GetValue(thevalue), gen)).Sum();
     }
 
-    internal static long SizeOfObj(Type a, object thevalue, ModernObjectIdGenerator gen)
+    internal static long SizeOfObj(Type type, object thevalue, ModernObjectIdGenerator gen)
     {
-        var type = a;
         long s = 0;
 
         if (type.IsValueType)
@@ -73,8 +72,8 @@ public class TestSize<T>
             }
             else if (thevalue is Stream)
             {
-                var by = (thevalue as Stream);
-                s = by.CanSeek ? by.Length : 0;
+                var stream = (Stream)thevalue;
+                s = stream.CanSeek ? stream.Length : 0;
             }
             else if (thevalue is System.Collections.IEnumerable)
             {

@@ -47,12 +47,12 @@ namespace Elvavex.Persistency
                 try
                 {
                     var serializer = Environment.GetService<Config.ConfigSerializer>(null, false);
-                    int attemps = 0;
+                    int attempts = 0;
                     // Up to 10 attempts, 200 ms apart, about 2 seconds in total, for a file still
                     // locked by its writer, or emptied by a writer that has not written it yet where
                     // files are not locked. Non-IO errors are not caught. If every attempt fails,
                     // the old Labels stay in place.
-                    while (attemps < 10)
+                    while (attempts < 10)
                     {
                         try
                         {
@@ -67,7 +67,7 @@ namespace Elvavex.Persistency
                         {
                             System.Threading.Thread.Sleep(200);
                         }
-                        attemps++;
+                        attempts++;
                     }
                 }
                 finally

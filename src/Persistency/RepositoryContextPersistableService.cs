@@ -141,12 +141,12 @@ namespace Elvavex.Persistency
                 baseService.Save(item);
         }
 
-        public void Remove(B item, bool b = true)
+        public void Remove(B item, bool removeFiles = true)
         {
             if (item is T)
-                base.Remove((T)item, b);
+                base.Remove((T)item, removeFiles);
             else
-                baseService.Remove(item, b);
+                baseService.Remove(item, removeFiles);
         }
 
         public bool Exists(B item)
