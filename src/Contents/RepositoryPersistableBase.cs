@@ -1,16 +1,14 @@
 using System;
 using System.Security.Cryptography;
+using System.Text.Json.Serialization;
 using Elvavex.Helpers;
 using Elvavex.Persistency;
 
 namespace Elvavex.Contents;
 
-using JSONIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
-using JSONConverter = System.Text.Json.Serialization.JsonConverterAttribute;
-
 public abstract class RepositoryPersistableBase : IRepositoryPersistable
 {
-	[JSONIgnore]
+	[JsonIgnore]
     public virtual string RepositoryName { get; set; }
 
     
@@ -19,9 +17,9 @@ public abstract class RepositoryPersistableBase : IRepositoryPersistable
     }
 
 
-    [JSONConverter(typeof(Config.NullDateTime2Converter))]
+    [JsonConverter(typeof(Config.NullDateTime2Converter))]
     public DateTime UtcCreationDate { get; set; }
-    [JSONConverter(typeof(Config.NullDateTime2Converter))]
+    [JsonConverter(typeof(Config.NullDateTime2Converter))]
     public DateTime UtcLastModificationDate { get; set; }
     public string UserId { get; set; }
 
@@ -36,6 +34,6 @@ public abstract class RepositoryPersistableBase : IRepositoryPersistable
         RepositoryName = ((IRepositoryPersistable)dummy).RepositoryName;
     }
 
-	[JSONIgnore]
+	[JsonIgnore]
 	public virtual bool IsDummy { get; set; } = true;
 }
