@@ -167,10 +167,9 @@ namespace Elvavex.Contents
                     }
 
                     context = (RepositoryDbContext)Activator.CreateInstance(contextType);
-                    var ctx = context;
                     // The parameterless constructor does not fill in contentOptions, so it is set
                     // here.
-                    if (ctx.contentOptions == null) ctx.contentOptions = Environment.GetService<ContentServiceOptions>() ?? new ContentServiceOptions();
+                    if (context.contentOptions == null) context.contentOptions = Environment.GetService<ContentServiceOptions>() ?? new ContentServiceOptions();
                 }
             }
             return context;
@@ -266,7 +265,6 @@ namespace Elvavex.Contents
                 .Where(likeFilter)
                 .OrderByDescending(Expression.Lambda<Func<TEntity, string>>(Expression.Property(parameter, member), parameter))
                 .Take(1).Select(Expression.Lambda<Func<TEntity, string>>(Expression.Property(parameter, member), parameter));
-            var sqlq = entities.GetSql();
             var lastSequence = entities.FirstOrDefault();
             var sequence = 1;
             if (lastSequence != null)
@@ -601,7 +599,6 @@ namespace Elvavex.Contents
                 {
                     var q = SchemaInfos.Where(it => it.Name == key);
 
-                    var sql = q.GetSql();
                     // First throws when no row exists. An error from a missing table also lands in
                     // the catch, which creates the internal schema.
                     repoSchema = q.First();
@@ -660,8 +657,7 @@ namespace Elvavex.Contents
         }
         public DescendantDbSet<B, T> Set<B, T>() where B : class where T : class, B
         {
-            var result = new DescendantDbSet<B, T>(this.Set<T>());
-            return result;
+            return new DescendantDbSet<B, T>(this.Set<T>());
         }
 
         /// <summary>
@@ -700,8 +696,7 @@ namespace Elvavex.Contents
         {
             // This returns null when no registered schema lists the type. CreateContent then fails
             // in Activator.
-            var init = initializedSchemas.Values.Where(it => it?.RepositoryName == repositoryName && (it.AllTypes?.Contains(baseType) ?? false)).Select(it => it.EntityType).FirstOrDefault();
-            return init;
+            return initializedSchemas.Values.Where(it => it?.RepositoryName == repositoryName && (it.AllTypes?.Contains(baseType) ?? false)).Select(it => it.EntityType).FirstOrDefault();
         }
 
         /// <summary>
@@ -748,7 +743,7 @@ namespace Elvavex.Contents
 
             var schemaService = Environment.GetService<IPersistableService<Schema>>();
             var contentFactory = Environment.GetService<KeyDependencyFactory<ContentBase, string>>();
-            var schemas = schemaService.All(new Schema { RepositoryName = repositoryName, UUID = "*" } as Schema).Select(s => new { Schema = s, Key = $"{repositoryName}.{s.Name}", Contents = contentFactory.GetKeyServices($"{repositoryName}.{s.Name}", System.ComponentModel.ListSortDirection.Ascending).DistinctBy(it => it.GetType()) }).ToList();
+            var schemas = schemaService.All(new Schema { RepositoryName = repositoryName, UUID = "*" }).Select(s => new { Schema = s, Key = $"{repositoryName}.{s.Name}", Contents = contentFactory.GetKeyServices($"{repositoryName}.{s.Name}", System.ComponentModel.ListSortDirection.Ascending).DistinctBy(it => it.GetType()) }).ToList();
             foreach (var s in schemas)
             {
 
@@ -804,7 +799,7 @@ namespace Elvavex.Contents
                 // matches the clustered primary key in the create script.
                 categoryBuilder.HasKey(it => new { it.UUID, it.CategoryUUID, it.CategoryKey });
                 categoryBuilder
-                    .ToTable(repositoryName + ".__ContentCategory")
+                    .ToTable(repositoryName + "." + ContentCategorySchemaName)
                     .Ignore(it => it.FolderName)
                     .Ignore(it => it.OriginalFolder)
                     .Ignore(it => it.OriginalRepository)
@@ -862,7 +857,7 @@ PRIMARY KEY CLUSTERED
                     config.GetConnectionString(repositoryName) ?? "",
                     opts =>
                     {
-                        var a = opts.CommandTimeout(DefaultCommandTimeout);
+                        opts.CommandTimeout(DefaultCommandTimeout);
                     });
                 if(EnableDetailedErrors) set.EnableDetailedErrors();
             };
@@ -996,8 +991,6 @@ PRIMARY KEY CLUSTERED
                 {
                     using (var result = command.ExecuteReader())
                     {
-                        var entities = new List<T>();
-
                         while (result.Read())
                         {
                             yield return map(result);

@@ -19,7 +19,7 @@ public static class EfCoreHelper
         // after loading; a stored JSON literal null still deserializes to null.
         var converter = new ValueConverter<T?, string?>(
                         v => JsonSerializer.Serialize(v, (JsonSerializerOptions?)null),
-                        v => string.IsNullOrEmpty(v) ? new T() : (T?)JsonSerializer.Deserialize<T>(v!, (JsonSerializerOptions?)null));
+                        v => string.IsNullOrEmpty(v) ? new T() : JsonSerializer.Deserialize<T>(v!, (JsonSerializerOptions?)null));
 
         // Equality, hash and snapshot all go through the serialized JSON, so EF Core spots
         // in-place edits of the object by comparing text, and the snapshot is a deep copy made by

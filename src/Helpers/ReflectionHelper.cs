@@ -869,17 +869,14 @@ namespace Elvavex.Helpers
                 .Aggregate<string, Expression>(parameter, Expression.PropertyOrField);
 
             var convert = Expression.MakeUnary(ExpressionType.Convert, prop, typeof(object));
-            var exp2 = Expression.Lambda<Func<T, object>>(convert, parameter);
-            return exp2;
+            return Expression.Lambda<Func<T, object>>(convert, parameter);
         }
 
         public static object CreateWithType<T>(this IPropertyAccessor<T> baseAccessor, Type targetType)
         {
-            var g = typeof(DescendantPropertyAccessor<,>);
-            g = g.MakeGenericType(typeof(T), targetType);
+            var accessorType = typeof(DescendantPropertyAccessor<,>).MakeGenericType(typeof(T), targetType);
 
-            var o = Activator.CreateInstance(g, baseAccessor);
-            return o;
+            return Activator.CreateInstance(accessorType, baseAccessor);
         }
 
         public static Expression<Func<T>> InvokeMemberExpression<M, T>(this Expression<Func<M, object>> property, M target, bool convertToFinal = true)

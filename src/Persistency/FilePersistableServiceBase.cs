@@ -39,13 +39,12 @@ namespace Elvavex.Persistency
             string UUID = item.UUID;
             string path = relativePath;
 
-            var ct = item;
-            if (ct is IRepositoryPersistable frp)
+            if (item is IRepositoryPersistable frp)
             {                
                 // Repository items fill {0} with the repository name and {1} with the UUID.
                 path = string.Format(path, frp.RepositoryName, UUID);
             }
-            else if (ct is ISitePersistable sp)
+            else if (item is ISitePersistable sp)
             {
                 Site site = sp as Site;
                 if (site == null)

@@ -140,8 +140,6 @@ namespace Elvavex.Persistency
 
         protected virtual string getFilePath(Label item)
         {
-            string UUID = item.UUID;
-
             Site site = new Site(item.SiteName).AsActual(); // Predpokladame ze labelsy su nahravane per Site
             string categoryPaths = "labels";
             // An empty category uses "labels"; otherwise "labels_" followed by the category name.

@@ -52,7 +52,7 @@ public class AutomaticPolymorphicDIConverter<TBase> : AutomaticPolymorphicConver
 
     static IEnumerable<Type> getTypes(IServiceProvider provider)
     {
-        return provider.GetServices<TBase>().Select(it => it.GetType()).ToList(); ;
+        return provider.GetServices<TBase>().Select(it => it.GetType()).ToList();
     }
 }
 

@@ -28,12 +28,11 @@ namespace Elvavex.Sites
 
         protected virtual string getFilePath(Label item)
         {
-            var uid = item.UUID;
             var site = new Site(item.SiteName).AsActual();
             var dictName = "labels";
             // Each category gets its own file, "labels_<category>"; a null or empty category uses
             // plain "labels".
-            if (!string.IsNullOrEmpty(item.Category)) { dictName = $"{"labels"}_{item.Category}"; }
+            if (!string.IsNullOrEmpty(item.Category)) { dictName = $"labels_{item.Category}"; }
             var file = string.Format(relativePath, site.GetRelativePath(), dictName);
             file = file.Replace('/', Path.DirectorySeparatorChar);
             file = CoreHelper.TrimPathStart.Replace(file, "");

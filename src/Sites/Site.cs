@@ -161,13 +161,12 @@ public partial class Site : SitePersistableWithParent<Site>
     {
         get
         {
-            var _customFields = customFields;
-            if (_customFields == null)
+            if (customFields == null)
             {
                 return customFields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             }
 
-            return _customFields;
+            return customFields;
         }
         set
         {

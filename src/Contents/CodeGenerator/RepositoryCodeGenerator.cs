@@ -314,10 +314,7 @@ namespace {nameSpace} {{
 
         var assemblies = paths.Where(p => neededAssemblies.Contains(Path.GetFileNameWithoutExtension(p)));
 
-        var all = assemblies.ToList().Select(p => MetadataReference.CreateFromFile(p)).ToList();
-
-
-        return all;
+        return assemblies.Select(p => MetadataReference.CreateFromFile(p)).ToList();
 
 
     }
