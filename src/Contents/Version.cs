@@ -20,7 +20,7 @@ public interface IVersionUpgrade
 
 /// <summary>
 /// Minor upgrade diffing the stored schema's columns against the current ones: new columns are
-/// added and removed ones dropped in one ALTER TABLE. Changed columns are only logged.
+/// added in one ALTER TABLE and removed ones dropped in another. Changed columns are only logged.
 /// </summary>
 public class FieldsVersionUpgrade : IVersionUpgrade
 {
