@@ -7,7 +7,7 @@ namespace Elvavex.Payments
     {
         public string PaySystemCode { get; set; }
         public PayState PayState { get; set; }
-        public System.Int32? PaymentId { get; set; }
+        public int? PaymentId { get; set; }
         string Currency { get;  set; }
         string Number { get;  set; }
         string Email { get;  set; }

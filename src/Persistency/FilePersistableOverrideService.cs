@@ -30,9 +30,9 @@ namespace Elvavex.Persistency
             Save((T)item);
         }
 
-        void IPersistableService<S>.Remove(S item, bool b)
+        void IPersistableService<S>.Remove(S item, bool removeFiles)
         {
-            Remove((T)item, b);
+            Remove((T)item, removeFiles);
         }
 
         bool IPersistableService<S>.Exists(S item)
