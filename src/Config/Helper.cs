@@ -21,13 +21,13 @@ namespace Elvavex.Config
 
         public override JsonConverter? CreateConverter(Type typeToConvert)
         {
-            // 1. Získáme všechny nalezené potomky daného typu
+            // Získáme všechny nalezené potomky daného typu
             var derivedTypes = _derivedTypesCache.GetOrAdd(
                 typeToConvert,
                 ReflectionHelper.GetDerivedTypes(typeToConvert)
             );
 
-            // 2. Vytvoříme dynamický konvertor pro daný bázový typ a předáme mu seznam runtime typů
+            // Vytvoříme dynamický konvertor pro daný bázový typ a předáme mu seznam runtime typů
             var converterType = typeof(AutomaticPolymorphicConverter<>).MakeGenericType(typeToConvert);
             // Each call builds a new converter instance for typeToConvert; the cached list of
             // derived types is shared between instances.

@@ -25,16 +25,16 @@ public class DerivedClassJsonConverterAttribute : JsonConverterAttribute
     public override System.Text.Json.Serialization.JsonConverter CreateConverter(Type typeToConvert)
     {
         
-        // 1. Automatické nalezení všech typů, které dědí z typeToConvert
+        // Automatické nalezení všech typů, které dědí z typeToConvert
         // Použijeme cache, aby se operace nevykonávala opakovaně
 
         List<Type> derivedTypes = _derivedTypesCache.GetOrAdd(typeToConvert, ReflectionHelper.GetDerivedTypes(typeToConvert));
 
-        // 2. Vytvoření instance obecného AutomaticPolymorphicConverter<TypeToConvert>
+        // Vytvoření instance obecného AutomaticPolymorphicConverter<TypeToConvert>
         // Používáme reflexi k vytvoření instance obecného typu (Open Generic Type)
         Type converterType = typeof(AutomaticPolymorphicConverter<>).MakeGenericType(typeToConvert);
 
-        // 3. Vytvoření instance konvertoru, předání seznamu nalezených typů
+        // Vytvoření instance konvertoru, předání seznamu nalezených typů
         return (JsonConverter)Activator.CreateInstance(converterType, derivedTypes);
     }
 
