@@ -55,7 +55,7 @@ public class TestSize<T>
             // Marshal.SizeOf rejects generic and auto-layout structs such as KeyValuePair or
             // DateTimeOffset; their managed size is used instead.
             try { return Marshal.SizeOf(ut); }
-            catch (ArgumentException) { return (int)typeof(System.Runtime.CompilerServices.Unsafe).GetMethod("SizeOf").MakeGenericMethod(ut).Invoke(null, null); }
+            catch (ArgumentException) { return System.Runtime.CompilerServices.RuntimeHelpers.SizeOf(ut.TypeHandle); }
         }
         else
         {
